@@ -1,0 +1,29 @@
+using UnityEngine;
+
+public class HjGui : MonoBehaviour
+{
+	public static void ShowMemberTip()
+	{
+		Transform canvasTrans = GameObject.Find("Canvas").transform;
+
+		GameObject MenuBar = GameObject.Instantiate(Resources.Load("gui/MemberTips")) as GameObject;
+		MenuBar.transform.SetParent(canvasTrans, false);
+	}
+    
+	public static void ShowLoading()
+    {
+        HjGlobal.GetInstance().cancelLoading = false;
+        if (HjGlobal.GetInstance().currentLoading)
+        {
+            HjGlobal.GetInstance().currentLoading.SetActive(true);
+        }
+    }
+    
+    public static void HideLoading()
+    {
+        if (HjGlobal.GetInstance().currentLoading)
+        {
+            HjGlobal.GetInstance().currentLoading.SetActive(false);
+        }
+    }
+}
