@@ -266,7 +266,7 @@ public class ParentCenterController : MonoBehaviour
                             HjGlobal.GetInstance().currentAccount.mobile = mobileNum;
                             HjLocal.ReSaveCurrentAccount();
 
-                            HjUtil.ShowNotification(message: "手机绑定成功", 10f, this);
+                            HjUtil.ShowNotification(desc: "手机绑定成功", 10f, this);
 
                             // 隐藏面板，隐藏登录按钮
                             mobilePanel.SetActive(false);
@@ -312,7 +312,7 @@ public class ParentCenterController : MonoBehaviour
 
     public void ShowQrcodeWebview()
     {
-        HjUtil.LogEvent(eventId: "login_wechat_qr");
+        HjUtil.LogEvent(evt: "login_wechat_qr");
 
         float topMargin = (60f * HjUtil.ScreenScale());
 
@@ -355,7 +355,7 @@ public class ParentCenterController : MonoBehaviour
                                     HjGlobal.GetInstance().currentAccount.unionid = unionid;
                                     HjLocal.ReSaveCurrentAccount();
 
-                                    HjUtil.ShowNotification(message: "绑定成功", 10f, this);
+                                    HjUtil.ShowNotification(desc: "绑定成功", 10f, this);
 
                                     // hide qrcode pandel
                                     qrcodePandel.SetActive(false);
@@ -406,7 +406,7 @@ public class ParentCenterController : MonoBehaviour
                             HjGlobal.GetInstance().currentAccount.unionid = unionid;
                             HjLocal.ReSaveCurrentAccount();
 
-                            HjUtil.ShowNotification(message: "绑定成功", 10f, this);
+                            HjUtil.ShowNotification(desc: "绑定成功", 10f, this);
 
                             // hide qrcode pandel
                             qrcodePandel.SetActive(false);

@@ -3,6 +3,7 @@ using UnityEngine;
 using Spine.Unity;
 
 using com.ootii.Messages;
+using Com.Dravotix;
 /// <summary>
 /// Pet-care screen: each action plays its sound and a one-off Spine animation, then hands control
 /// back to random idle after a fixed delay.

@@ -265,7 +265,7 @@ public class StartupController : MonoBehaviour
             if (code != null)
             {
                 Debug.Log("---- 扫码后拿到的code " + code);
-                DataAccount ac = HjAPI.LoginWithCode(code, "site");
+                HjAPI.LoginWithCode(code, "site");
 
                 // The view is closed right away; the login result arrives separately through
                 // EVT_ACCOUNT_SAVED.
@@ -299,7 +299,7 @@ public class StartupController : MonoBehaviour
     public void loginWithCode(string code)
     {
         Debug.Log("---- login with code: " + code);
-        DataAccount ac = HjAPI.LoginWithCode(code);
+        HjAPI.LoginWithCode(code);
     }
     private void ShowLoadingGo()
     {
@@ -416,7 +416,7 @@ public class StartupController : MonoBehaviour
 
         Debug.Log("登录信息：" + mobile);
 
-        DataAccount ac = HjAPI.LoginWithPhoneAndCode(mobile, code);
+        HjAPI.LoginWithPhoneAndCode(mobile, code);
     }
 
 

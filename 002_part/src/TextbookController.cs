@@ -10,7 +10,6 @@ using Com.Dravotix;
 using UnityEngine.Networking;
 using DG.Tweening;
 
-using ootii.Messaging; // Import our pacakge
 
 public class TextbookController : MonoBehaviour {
 	public GameObject LevelsContainer;

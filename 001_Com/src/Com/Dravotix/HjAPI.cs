@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Com.Dravotix;
 using UnityEngine.UI;
 using com.ootii.Messages;
-using com.ootii.Helpers;
 using Newtonsoft.Json.Linq;
 
 namespace Com.Dravotix
@@ -170,7 +169,7 @@ namespace Com.Dravotix
                 HjLocal.SaveCurrentAccount(jsonData);
                 HjLocal.LoadCurrentAccount();
                 HjSync.LoadCurrentProfile();
-                HjSync.LoadStudyMapProgress(loadStars: true);
+                HjSync.LoadStudyMapProgress(shouldReset: true);
             }
         }
 

@@ -1,0 +1,11 @@
+namespace Com.Dravotix
+{
+    public class Profile
+    {
+        public enum GenderType
+        {
+            Female = 0,
+            Male = 1
+        }
+    }
+}
