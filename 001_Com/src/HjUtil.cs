@@ -23,6 +23,7 @@ public class HjUtil : MonoBehaviour
 
 	public static void LogEvent(string evt, Dictionary<string, string> info = null)
 	{
+		Debug.Log("---hjlog event " + evt + (info != null ? " " + JObject.FromObject(info).ToString(Newtonsoft.Json.Formatting.None) : ""));
 	}
 
     public static void DoNetwordCheck()

@@ -47,8 +47,9 @@ public class HomeController : MonoBehaviour
 
     private void InitBoyOrGirl()
     {
-        // Only sex 2 swaps to the girl; any other value leaves both objects as set in the scene.
-        if (HjGlobal.GetInstance().currentProfile.sex == 2)
+        // Sex 1 is the boy, as set in the scene; any other value (the profile form saves a girl as
+        // 0) swaps to the girl.
+        if (HjGlobal.GetInstance().currentProfile.sex != 1)
         {
             boy.SetActive(false);
             girl.SetActive(true);

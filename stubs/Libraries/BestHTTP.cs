@@ -54,11 +54,12 @@ namespace BestHTTP
         {
             State = HTTPRequestStates.Processing;
             Interlocked.Increment(ref EngineHost.HttpPending);
-            Task.Run(Run);
+            int run = EngineHost.Run;
+            Task.Run(() => Send(run));
             return this;
         }
 
-        async Task Run()
+        async Task Send(int run)
         {
             HTTPResponse response = null;
             HTTPRequestStates state;
@@ -91,6 +92,7 @@ namespace BestHTTP
             catch (Exception e) { state = HTTPRequestStates.Error; error = e; }
             EngineHost.Post(() =>
             {
+                if (run != EngineHost.Run) return;
                 Interlocked.Decrement(ref EngineHost.HttpPending);
                 State = state;
                 Exception = error;

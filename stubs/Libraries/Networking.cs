@@ -39,6 +39,7 @@ namespace UnityEngine.Networking
         {
             var op = new UnityWebRequestAsyncOperation();
             Interlocked.Increment(ref EngineHost.HttpPending);
+            int run = EngineHost.Run;
             Task.Run(async () =>
             {
                 byte[] data = null;
@@ -58,6 +59,7 @@ namespace UnityEngine.Networking
                 catch (Exception e) { err = e.Message; }
                 EngineHost.Post(() =>
                 {
+                    if (run != EngineHost.Run) return;
                     Interlocked.Decrement(ref EngineHost.HttpPending);
                     responseCode = code;
                     isNetworkError = err != null;

@@ -343,7 +343,7 @@ namespace DG.Tweening
         static void Update(float deltaTime)
         {
             float dt = deltaTime * Time.timeScale;
-            foreach (Tween t in active.ToArray()) t.Advance(dt);
+            foreach (Tween t in active.ToArray()) EngineHost.Guard(() => t.Advance(dt));
         }
 
         internal static void Remove(Tween t)

@@ -111,6 +111,7 @@ public class UniWebView : MonoBehaviour
         LastStatusCode = 0;
         Raise(() => OnPageStarted?.Invoke(this, url), serial);
         Interlocked.Increment(ref EngineHost.HttpPending);
+        int run = EngineHost.Run;
         Task.Run(async () =>
         {
             int status;
@@ -141,7 +142,7 @@ public class UniWebView : MonoBehaviour
                 if (error != null) EngineHost.Guard(() => OnPageErrorReceived?.Invoke(this, -1, error));
                 else EngineHost.Guard(() => OnPageFinished?.Invoke(this, status, url));
             });
-            Interlocked.Decrement(ref EngineHost.HttpPending);
+            if (run == EngineHost.Run) Interlocked.Decrement(ref EngineHost.HttpPending);
         });
     }
 

@@ -205,6 +205,8 @@ namespace Dravotix.Stubs
                     return _content.LessonPage(request.Path);
                 case "www.example":
                     return _content.WwwPage(request.Path);
+                case "127.0.0.1": // the server's own address, not mapped: a reachable site for a network check
+                    return request.Path == "/" ? StubReply.Html("<html><body>ok</body></html>") : StubReply.NotFound();
                 default:
                     return StubReply.NotFound();
             }

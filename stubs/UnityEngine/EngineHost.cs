@@ -18,6 +18,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+        static readonly AutoResetEvent postedSignal = new AutoResetEvent(false);
         static readonly List<KeyValuePair<float, Object>> toDestroy = new List<KeyValuePair<float, Object>>();
         static readonly List<KeyValuePair<float, Action>> timers = new List<KeyValuePair<float, Action>>();
         static readonly object logLock = new object();
@@ -31,13 +32,15 @@ namespace UnityEngine
         public static event Action Resetting;
 
         public static int FrameCount { get; private set; }
+        /// Counts Resets: a reply to a request sent before the last Reset is dropped.
+        public static int Run { get; private set; }
 
         internal static void Track(GameObject go) { objects.Add(go); }
         internal static IEnumerable<GameObject> AllObjects() { return objects.Where(o => !o.destroyed).ToArray(); }
         public static IEnumerable<GameObject> Objects { get { return AllObjects(); } }
 
         /// Runs an action on the frame loop (from any thread), as BestHTTP delivers its callbacks.
-        public static void Post(Action action) { posted.Enqueue(action); }
+        public static void Post(Action action) { posted.Enqueue(action); postedSignal.Set(); }
         /// Runs an action on the frame loop after the given game time.
         public static void After(float seconds, Action action) { timers.Add(new KeyValuePair<float, Action>(Time.time + seconds, action)); }
 
@@ -144,9 +147,11 @@ namespace UnityEngine
             return true;
         }
 
+        /// While HTTP replies are on their way, a frame waits (a little real time) for one to arrive,
+        /// so game time does not run ahead of a busy machine.
         static void WaitForOtherThreads()
         {
-            if (posted.IsEmpty) Thread.Sleep(HttpPending > 0 ? 2 : 0);
+            if (posted.IsEmpty && HttpPending > 0) postedSignal.WaitOne(100);
         }
 
         /// HTTP requests in flight (the BestHTTP stand-in counts them), so the loop gives them real time.
@@ -167,6 +172,8 @@ namespace UnityEngine
             Behaviours.Clear();
             Coroutines.Clear();
             while (posted.TryDequeue(out Action _)) { }
+            HttpPending = 0;
+            Run++;
             toDestroy.Clear();
             timers.Clear();
             Resetting?.Invoke();

@@ -112,7 +112,7 @@ namespace Com.Dravotix
                 }
             }
 
-            // A null url is looked up in the server version table.
+            // A null url is looked up in the server version table; with none found nothing is sent.
             if (url == null) {
                 url = UrlForIdentifier(key);
                 Debug.Log("call load" + " url " + url);
@@ -120,6 +120,7 @@ namespace Com.Dravotix
                     if (onAssetLoaded != null) {
                         onAssetLoaded(null);
                     }
+                    return;
                 }
             }
 
@@ -177,11 +178,10 @@ namespace Com.Dravotix
             Debug.Log("end CheckUpdateAssets");
         }
         /// <summary>
-        /// Returns null unless the key is already cached and the server table lists it. An uncached
-        /// key therefore gets no URL here.
+        /// Returns null unless the server table is stored and lists the key, cached or not.
         /// </summary>
         public string UrlForIdentifier(string identifier) {
-            if (!assetVersions.ContainsKey(identifier)) {
+            if (!assetVersions.ContainsKey(assetVersionIdentifier)) {
                 return null;
             }
             JObject versions = assetVersions[assetVersionIdentifier];

@@ -102,11 +102,13 @@ namespace Com.Dravotix
             bool todayCheckedIn = false;
             int checkInCount = 0;
 
-            // On the very first check-in the count is not written, so checkInCount stays 0 for
-            // rule matching.
+            // The very first check-in starts the streak at 1 and stores it, as a check-in after a
+            // break does.
             if (string.IsNullOrEmpty(lastDateCheckIn)) {
                 // 首次签到
                 HjLocal.Save(LAST_CHECKIN, today);   
+                checkInCount = 1;
+                HjLocal.Save(TODAY_CHECKIN_COUNT, checkInCount);
             } else if (lastDateCheckIn == today) {
                 // 当前已经签到过了
                 todayCheckedIn = true;
