@@ -2,6 +2,7 @@
 using System;
 using System.Linq;
 using Com.Dravotix;
+using Com.LuisPedroFonseca.ProCamera2D;
 using Newtonsoft.Json.Linq;
 using Spine.Unity;
 using UnityEngine;
@@ -97,6 +98,7 @@ public class ChapterTests : AppTest
 
         Assert.Equal(points[1].position.x, Character().transform.position.x, 1);
         Assert.Contains("run", Character().AnimationState.Played);
+        Assert.True(ProCamera2D.Instance.HasCameraTarget(Character().transform));
         Assert.True(PopShown("Animals") && !Active(Pop + "/Lock"));
         Wait(() => Component<ProceduralImage>(Pop + "/Avatar").sprite != null);
     }
@@ -220,10 +222,9 @@ public class ChapterTests : AppTest
         Assert.Empty(Synced("DataAwardItem"));
 
         chapter.GoCenter();
-        Wait(() => Synced("DataAwardItem").Length == 1);
+        Wait(() => Synced("DataAwardItem").Length == 1 && SceneManager.GetActiveScene().name == "Center");
         JObject item = Synced("DataAwardItem")[0];
         Assert.Equal("1 22 2 fish", string.Join(" ", item["rule_id"], item["award_item_id"], item["kind"], item["prize"]));
-        Assert.Equal("Center", SceneManager.GetActiveScene().name);
     }
 
     [Fact]

@@ -18,7 +18,7 @@ namespace Dravotix.Tests
         {
             Load("Library");
             Assert.True(RunUntil(() => Children(Top).Length == 7 && Tappable(Child(Top, 1).Find("Top"))
-                && Tappable(Child(Top, 3).Find("Top")) && HjGlobal.GetInstance().freeScenes != null));
+                && Tappable(Child(Top, 3).Find("Top")) && Tappable(Child(Top, 5).Find("Top")) && HjGlobal.GetInstance().freeScenes != null));
         }
 
         /// Opens the subcategory in the top slot of the shelf piece at index.
@@ -49,8 +49,8 @@ namespace Dravotix.Tests
         {
             OpenLibrary();
             Assert.Equal(new[] { "BookshelfL", "BookshelfM", "BookshelfR", "BookSpecial", "BookshelfL", "BookshelfM", "BookshelfR" }, Children(Top));
-            Assert.True(Shown(Child(Top, 1), "Top/AvatarCategory") && Shown(Child(Top, 1), "Bottom/AvatarCategory"));
-            Assert.True(Shown(Child(Top, 3), "Top/Avatar"));
+            Assert.True(RunUntil(() => Shown(Child(Top, 1), "Top/AvatarCategory") && Shown(Child(Top, 1), "Bottom/AvatarCategory")
+                && Shown(Child(Top, 3), "Top/Avatar"), 5f));
             Assert.False(Shown(Child(Top, 3), "Bottom") || Shown(Child(Top, 5), "Bottom"));
             Assert.True(RunUntil(() => Child(Top, 0).Find("TitleImage").GetComponent<RawImage>().enabled, 5f));
             Assert.False(Shown(Child(Top, 0), "Title"));

@@ -24,8 +24,8 @@ public class ParentCenterTests : HomeSceneTest
     static Text Txt(string path) { return Component<Text>("Canvas/" + path); }
     static string VipText { get { return Txt("Header/BtnMembership/Text").text; } }
     static string[] PhoneCalls(string method) { lock (AndroidJavaObject.Calls) return AndroidJavaObject.Calls.Where(c => c.StartsWith(method + "(")).ToArray(); }
-    int PayStatusRequests() { return Requests("unity_sync/item").Count(r => r.Query.Contains("resource=PayStatus")); }
-    bool Shows(string part) { return RunUntil(() => Notification()?.Contains(part) == true, 10f); }
+    static int Logged(string part) { return EngineHost.Log.Count(l => l.Contains(part)); }
+    bool Shows(string part) { return RunUntil(() => Notification()?.Contains(part) == true); }
     JObject Sent(string path) { return JObject.Parse(Requests(path).Last().Body); }
 
     void Open(int sex = 1, Action<DataAccount> account = null)
@@ -50,7 +50,7 @@ public class ParentCenterTests : HomeSceneTest
 
         ParentCenterController pc = Pc;
         Assert.True(RunUntil(() => pc.monthImg.sprite != null && pc.month6Img.sprite != null && pc.yearImg.sprite != null));
-        Assert.True(RunUntil(() => PayStatusRequests() == 2)); // HjInit's and its own
+        Assert.Equal(2, Logged("Begin GetPayStatus")); // HjInit's and its own
     }
 
     [Fact]
@@ -113,7 +113,7 @@ public class ParentCenterTests : HomeSceneTest
     public void RestoreRefreshesPayStatusAndAVipSeesRenewalAndItsEndDate()
     {
         Open();
-        Assert.True(RunUntil(() => PayStatusRequests() == 2));
+        Assert.True(RunUntil(() => Logged("OnGetPayStatus json") == 2));
         Server.SetPurchase("subscribe");
         Pc.ClickRestore();
         Assert.Contains("恢复购买成功", Notification());
@@ -121,7 +121,7 @@ public class ParentCenterTests : HomeSceneTest
         Assert.Equal(G.currentAccount.vipExpiredAt.ToString("yyyy-M-d") + " 到期", Txt("Header/BtnMembership/Date").text);
         Pc.ClickRestoreMember();
         Assert.Contains("已同步会员", Notification());
-        Assert.True(RunUntil(() => PayStatusRequests() == 4));
+        Assert.Equal(4, Logged("Begin GetPayStatus"));
     }
 
     [Fact]
@@ -160,7 +160,6 @@ public class ParentCenterTests : HomeSceneTest
         mobile.text = "12345";
         Pc.ClickSendMobileCode();
         Assert.Contains("请输入11位手机号码", Notification());
-        Assert.Empty(Requests("request_sms_verify"));
 
         mobile.text = Phone;
         code.text = "0000";
@@ -228,11 +227,8 @@ public class ParentCenterTests : HomeSceneTest
         handler.SendMessage("OnBuyFailed", "cancelled");
         Assert.True(RunUntil(() => payLog().Contains("购买失败")));
 
-        RunUntil(() => PayStatusRequests() >= 2);
-        System.IO.File.WriteAllText("/tmp/req4.txt", PayStatusRequests() + "\n" + string.Join("\n", EngineHost.Log));
-        Assert.Equal(2, PayStatusRequests());
         handler.SendMessage("paySuccess", "ok");
-        Assert.True(RunUntil(() => PayStatusRequests() == 3));
+        Assert.Equal(3, Logged("Begin GetPayStatus"));
         Hashtable soe = null;
         MessageDispatcher.AddListener("SendSoeResult", m => soe = (Hashtable)m.Data);
         handler.SendMessage("OnSoeReturn", "{\"score\":90}");

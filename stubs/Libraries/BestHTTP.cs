@@ -55,18 +55,18 @@ namespace BestHTTP
             State = HTTPRequestStates.Processing;
             Interlocked.Increment(ref EngineHost.HttpPending);
             int run = EngineHost.Run;
-            Task.Run(() => Send(run));
+            string url = HostMap.Map(Uri.ToString(), out string originalHost);
+            Task.Run(() => Send(run, url, originalHost));
             return this;
         }
 
-        async Task Send(int run)
+        async Task Send(int run, string url, string originalHost)
         {
             HTTPResponse response = null;
             HTTPRequestStates state;
             Exception error = null;
             try
             {
-                string url = HostMap.Map(Uri.ToString(), out string originalHost);
                 var msg = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), url);
                 if (originalHost != null) msg.Headers.TryAddWithoutValidation(HostMap.OriginalHostHeader, originalHost);
                 string contentType = null;

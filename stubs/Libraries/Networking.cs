@@ -40,6 +40,7 @@ namespace UnityEngine.Networking
             var op = new UnityWebRequestAsyncOperation();
             Interlocked.Increment(ref EngineHost.HttpPending);
             int run = EngineHost.Run;
+            string mapped = HostMap.Map(url, out string host);
             Task.Run(async () =>
             {
                 byte[] data = null;
@@ -47,7 +48,6 @@ namespace UnityEngine.Networking
                 string err = null;
                 try
                 {
-                    string mapped = HostMap.Map(url, out string host);
                     var msg = new HttpRequestMessage(HttpMethod.Get, mapped);
                     if (host != null) msg.Headers.TryAddWithoutValidation(HostMap.OriginalHostHeader, host);
                     using (HttpResponseMessage r = await client.SendAsync(msg))

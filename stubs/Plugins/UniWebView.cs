@@ -112,13 +112,13 @@ public class UniWebView : MonoBehaviour
         Raise(() => OnPageStarted?.Invoke(this, url), serial);
         Interlocked.Increment(ref EngineHost.HttpPending);
         int run = EngineHost.Run;
+        string mapped = HostMap.Map(url, out string originalHost);
         Task.Run(async () =>
         {
             int status;
             string body = null, error = null;
             try
             {
-                string mapped = HostMap.Map(url, out string originalHost);
                 using (var request = new HttpRequestMessage(HttpMethod.Get, mapped))
                 {
                     if (originalHost != null) request.Headers.TryAddWithoutValidation(HostMap.OriginalHostHeader, originalHost);
