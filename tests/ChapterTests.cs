@@ -189,14 +189,14 @@ public class ChapterTests : AppTest
         Assert.Equal("x 5", Text(Done + "/Count"));
         Assert.True(Active(Done + "/Coins/Coin5") && Active("Chapter/Mask"));
         Assert.Equal(new[] { 0, 1, 0 }, Progress());
-        Wait(() => Text("Canvas/TopToolbar/Beike/Count") == "5" && Requests("profile/info").Length >= 2);
-        Assert.Contains(Synced("DataEvent"), e => (int)e["kind"] == 1 && (string)e["arg1"] == "sm46-d1-l1");
-        Assert.Contains(Synced("DataEvent"), e => (int)e["kind"] == 2 && (string)e["arg1"] == "0" && (string)e["arg2"] == "1");
 
         Run(2.5f);
         Assert.True(Active(Done));
         Wait(() => !Active("Canvas/Pops") && !Active("Chapter/Mask"), 1.5f);
         Wait(() => PopShown("Colors"), 3f);
+        Wait(() => Text("Canvas/TopToolbar/Beike/Count") == "5" && Requests("profile/info").Length >= 2);
+        Assert.Contains(Synced("DataEvent"), e => (int)e["kind"] == 1 && (string)e["arg1"] == "sm46-d1-l1");
+        Assert.Contains(Synced("DataEvent"), e => (int)e["kind"] == 2 && (string)e["arg1"] == "0" && (string)e["arg2"] == "1");
     }
 
     [Fact]
