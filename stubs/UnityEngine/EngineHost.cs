@@ -23,7 +23,6 @@ namespace UnityEngine
         static readonly List<KeyValuePair<float, Action>> timers = new List<KeyValuePair<float, Action>>();
         static readonly object logLock = new object();
         static readonly List<string> log = new List<string>();
-        static Thread mainThread = Thread.CurrentThread;
 
         /// Called every frame after Update, with the frame's delta time (tweens use it).
         public static event Action<float> FrameUpdate;
@@ -91,7 +90,6 @@ namespace UnityEngine
         /// LateUpdate, then the frame's Destroy calls.
         public static void Step()
         {
-            mainThread = Thread.CurrentThread;
             SceneManager.ApplyPendingLoad();
             Time.deltaTime = FrameTime;
             Time.time += FrameTime;

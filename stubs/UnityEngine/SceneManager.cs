@@ -41,9 +41,6 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation UnloadSceneAsync(string name) { return new AsyncOperation { isDone = true }; }
         public static AsyncOperation UnloadSceneAsync(Scene scene) { return new AsyncOperation { isDone = true }; }
 
-        /// True while a LoadScene waits for the next frame.
-        public static string PendingScene { get { return pending; } }
-
         internal static void ApplyPendingLoad()
         {
             if (pending == null) return;
