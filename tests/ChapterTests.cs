@@ -100,6 +100,7 @@ public class ChapterTests : AppTest
         Assert.Contains("run", Character().AnimationState.Played);
         Assert.True(ProCamera2D.Instance.HasCameraTarget(Character().transform));
         Assert.True(PopShown("Animals") && !Active(Pop + "/Lock"));
+        Assert.Equal("chapter_boy_music", SoundManager.instance.musicSource.clip.name);
         Wait(() => Component<ProceduralImage>(Pop + "/Avatar").sprite != null);
     }
 
@@ -230,11 +231,14 @@ public class ChapterTests : AppTest
     [Fact]
     public void LastLevelOfADayReloadsTheNextDay()
     {
-        Open(0, 2);
+        Open(1, 2, vip: true);
         FinishLesson();
         Wait(() => Active(Done), 2f);
-        Assert.Equal(new[] { 1, 0, 0 }, Progress());
-        Wait(() => Text(Order) == "2" && PopShown("My Family"));
+        Assert.Equal("x 15", Text(Done + "/Count"));
+        Assert.Equal(new[] { 2, 0, 0 }, Progress());
+        Wait(() => Text(Order) == "3" && PopShown("Good Night"), 15f);
+        Assert.Contains(Requests("add_beikes_count"), r => r.Body.Contains("\"beikes_count\":\"15\""));
+        Assert.False(EngineHost.Logged("[exception]"));
     }
 
     [Fact]
@@ -283,5 +287,16 @@ public class ChapterTests : AppTest
         Assert.Equal(47, HjLocal.Get<DataProfile>("USER_CURRENT_PROFILE").current_study_map_id);
         Wait(() => Current() != chapter && PopShown("At School"));
         Assert.Contains("\"current_study_map_id\":\"47\"", Requests("update_current_study_map_id").Single().Body);
+
+        // Closing the detail panel keeps the map that is shown: no second set of points, no jump.
+        Run(1f);
+        Tap(Point(1));
+        Wait(() => PopShown("My Body"), 3f);
+        Current().ShowDetailPanel();
+        Run(0.5f);
+        Current().HideDetailPanel();
+        Run(1f);
+        Assert.Equal(2, Children("Chapter/Elements/Background2").Length);
+        Assert.True(PopShown("My Body"));
     }
 }

@@ -42,6 +42,8 @@ namespace Dravotix.Tests
             Assert.Equal("x 5", Component<Text>("Canvas/LevelDonePop/Count").text);
             Assert.True(RunUntil(() => Requests("add_beikes_count").Any(r => r.Body.Contains("\"beikes_count\":\"5\""))
                 && (!signedIn || Requests("unity_sync/sync").Any(r => r.Body.Contains(uuid))), 5f));
+            Run(1f); // the pop-up's clips play from 0.5 s in
+            Assert.False(EngineHost.Logged("[exception]"));
         }
 
         [Fact]

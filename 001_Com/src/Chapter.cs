@@ -134,6 +134,7 @@ public class Chapter : MonoBehaviour{
 
 		DataProfile profile = HjGlobal.GetInstance().currentProfile;
 		Debug.Log("---cccc Chapter, start, load: " + profile.current_study_map_id);
+		studyMapId = profile.current_study_map_id;
 		HjResource.GetStudyMap(profile.current_study_map_id,this.OnStudyMapJsonLoad);
 
 		// -1 means no day has been chosen yet. The map then opens on the day the learner has
@@ -889,8 +890,8 @@ public class Chapter : MonoBehaviour{
 
 		int currentStudyMapId = HjGlobal.GetInstance ().currentProfile.current_study_map_id;
 		// The detail panel may switch the study map. When the profile's map id differs from the
-		// one shown, the map UI is rebuilt.
-		if (studyMapId != currentStudyMapId) {
+		// one shown, or the map was finished, the map UI is rebuilt.
+		if (studyMapId != currentStudyMapId || doneThisStudymap) {
 			studyMapId = currentStudyMapId;
 			BuildMainUIOnStudyMap ();
 		}

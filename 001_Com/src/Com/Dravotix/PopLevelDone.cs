@@ -35,8 +35,8 @@ namespace Com.Dravotix {
             UIParticle particle = trans.GetComponent<UIParticle>();
             Text coinCountText = this.transform.Find("Count").GetComponent<UnityEngine.UI.Text>();
             particle.scale = 50 * screenScaleRatio;
-            // Only exactly 30 shows the 30-coin art. Any other amount shows the 5-coin art and "x
-            // 5".
+            // Only exactly 30 shows the 30-coin art. Any other amount shows the 5-coin art; the
+            // text shows the amount given.
             if (beikecoin == 30) {
                 trans.Find("Coin30").gameObject.SetActive(true);
                 trans.Find("Coin5").gameObject.SetActive(false);
@@ -44,7 +44,7 @@ namespace Com.Dravotix {
             } else {
                 trans.Find("Coin30").gameObject.SetActive(false);
                 trans.Find("Coin5").gameObject.SetActive(true);
-                coinCountText.text = "x 5";
+                coinCountText.text = "x " + beikecoin;
             }
 
             // Audio starts 0.5 s in, so the clips must finish within this wait. Deactivating the
