@@ -115,11 +115,16 @@ namespace Dravotix.Tests
         {
             OpenLibrary();
             Tap(Child(Top, 3).Find("Top"));
+            Transform box = Find("Canvas/BookContainer").transform;
+            Assert.Equal(4, box.childCount); // title, desc, play and one copy of the special slot
             Assert.Equal("一辆红色的大巴士。\n\n跟着它去旅行吧。", Component<Text>("Canvas/BookContainer/desc").text);
             Tap("Canvas/BookContainer/BtnPlay");
             Assert.Equal("bk-en-104", HjGlobal.GetInstance().currentScene.uuid);
             Assert.True(MemberTipShown());
             Assert.Null(WebView("LibraryController").Url);
+            Tap("Canvas/BtnBack");
+            EngineHost.Step();
+            Assert.Equal(3, box.childCount);
         }
 
         [Fact]

@@ -99,10 +99,15 @@ namespace Dravotix.Tests
             Assert.False(Active("Canvas/Loading"));
             Assert.True(Active("Canvas/LoginButtons"));
 
+            Startup.ClickWechatLogin();
+            Run(2f);      // the phone answers with a code
             Startup.loginWithCode("wx-7");
             Assert.True(RunUntil(() => Active("Canvas/ProfileForm")));
             Assert.Equal("union_wx-7", HjLocal.Get<DataAccount>("USER_ACCOUNT").unionid);
             Assert.Contains("\"wechat_account\":\"appbeike\"", Requests("wechat/login_with_code").Single().Body);
+            Run(13.5f);   // past 15 s from the tap: the login result stopped the timeout
+            Assert.False(Active("Canvas/LoginButtons"));
+            Assert.True(Active("Canvas/ProfileForm"));
         }
 
         [Fact]
@@ -169,9 +174,13 @@ namespace Dravotix.Tests
             Assert.False(Active("Canvas/ProfileForm"));
 
             Startup.ClickAnonymous();
+            Component<Button>("Canvas/Anonymous/BtnBack").onClick.Invoke();
+            Startup.ClickAnonymous();
+            int plays = SoundManager.instance.sfxSource.PlayCount;
             Component<Button>("Canvas/Anonymous/BtnContinue").onClick.Invoke();
             Assert.False(Active("Canvas/Anonymous"));
             Assert.True(Active("Canvas/ProfileForm"));
+            Assert.Equal(plays + 1, SoundManager.instance.sfxSource.PlayCount); // one tap fills the form once
         }
 
         // ---- profile form

@@ -118,6 +118,7 @@ public class StartupController : MonoBehaviour
     void OnAccountSaved(IMessage rMessage)
     {
         Debug.Log("--- OnAccountSaved");
+        StopCoroutine("TimeoutHideLoadingGo");
 
         Debug.Log(rMessage);
 
@@ -306,7 +307,7 @@ public class StartupController : MonoBehaviour
         LoadingGo.SetActive(true);
         // If no login result arrives within 15 seconds the spinner is cleared and the buttons come
         // back.
-        StartCoroutine(TimeoutHideLoadingGo());
+        StartCoroutine("TimeoutHideLoadingGo");
     }
 
     IEnumerator TimeoutHideLoadingGo()
@@ -341,8 +342,9 @@ public class StartupController : MonoBehaviour
     void ShowAnonymous()
     {
         AnonymousGo.SetActive(true);
-        // A new listener is added each time this opens, so repeated opens make one click fire
-        // several times.
+        // The listeners of an earlier open are removed first, so one click acts once.
+        AnonymousGo.transform.Find("BtnBack").GetComponent<Button>().onClick.RemoveAllListeners();
+        AnonymousGo.transform.Find("BtnContinue").GetComponent<Button>().onClick.RemoveAllListeners();
         AnonymousGo.transform.Find("BtnBack").GetComponent<Button>().onClick.AddListener(delegate ()
         {
             AnonymousGo.SetActive(false);

@@ -191,9 +191,6 @@ public class LibraryController : MonoBehaviour
             JToken itemTop = books[i];
             GameObject levelGo = (GameObject)Instantiate(Resources.Load("gui/Books/BookSpecial")) as GameObject;
             levelGo.transform.SetParent(TopContent.transform, false); 
-            levelGo.transform.Find("Top").GetComponent<Button>().onClick.AddListener(delegate () {
-                GoBook(itemTop, levelGo.transform.Find("Top"));
-            });
             ShowBg(itemTop, levelGo.transform.Find("Top"));
 
             // The loop index moves forward here as well as in the for header, so each pass uses
@@ -201,9 +198,6 @@ public class LibraryController : MonoBehaviour
             i++;
             if (i < length) {
                 JToken itemBottom = books[i];
-                levelGo.transform.Find("Bottom").GetComponent<Button>().onClick.AddListener(delegate () {
-                    GoBook(itemBottom, levelGo.transform.Find("Bottom"));
-                });
                 ShowBg(itemBottom, levelGo.transform.Find("Bottom"));
             } else {
                 levelGo.transform.Find("Bottom").gameObject.SetActive(false);
