@@ -244,7 +244,9 @@ namespace Dravotix.Tests
         public void SavingAtStartupStoresSyncsAndGoesHome()
         {
             Load("Startup");
-            Account.accessToken = "token-p";
+            HjAPI.LoginWithCode("wx-3");
+            Assert.True(RunUntil(() => Active("Canvas/ProfileForm") && Requests("profile/info").Length > 0));
+            Run(0.5f);
             FillForm("Tom");
             Profile.SaveProfileClicked();
 
@@ -258,6 +260,13 @@ namespace Dravotix.Tests
             JObject body = JObject.Parse(Requests("unity_sync/sync").Single().Body);
             Assert.Equal("DataProfile", (string)body["resource"]);
             Assert.Equal("Tom", (string)body["data"][0]["nickname"]);
+
+            int infos = Requests("profile/info").Length;
+            HjAPI.LoginWithCode("wx-3"); // the same account again: the server answers the saved profile
+            Assert.True(RunUntil(() => Requests("profile/info").Length > infos));
+            Run(0.5f);
+            DataProfile answered = HjGlobal.GetInstance().currentProfile;
+            Assert.Equal("Tom 0 2016-3", answered.nickname + " " + answered.sex + " " + answered.birthday);
         }
 
         [Fact]

@@ -138,11 +138,11 @@ namespace Dravotix.Tests
 
         static void SignIn() { HjLocal.Save("USER_ACCOUNT", new DataAccount { accessToken = "token-q", purchased = new JObject() }); }
 
-        /// A receipt sync as the queue keeps it.
-        static HjRequestData Receipt(string uuid, int secondsAgo)
+        /// An event sync as the queue keeps it.
+        static HjRequestData Sync(string uuid, int secondsAgo)
         {
             return new HjRequestData { method = HjRequestData.RequestMethod.POST, url = HjGlobal.kidsApiBase + "/unity_sync/sync",
-                json = "{\"receipt_enc\":\"" + uuid + "\"}", requestUuid = uuid, requestTime = DateTime.Now.AddSeconds(-secondsAgo) };
+                json = "{\"resource\":\"DataEvent\",\"data\":[{\"arg1\":\"" + uuid + "\"}]}", requestUuid = uuid, requestTime = DateTime.Now.AddSeconds(-secondsAgo) };
         }
 
         bool Received(string uuid) { return Requests("unity_sync/sync").Any(r => r.Body.Contains(uuid)); }
@@ -179,7 +179,7 @@ namespace Dravotix.Tests
         public void TheStoredQueueIsRestoredAtStartAndResent()
         {
             SignIn();
-            HjLocal.Save(StoreKey, JsonConvert.SerializeObject(new[] { Receipt("stored-1", 60) }));
+            HjLocal.Save(StoreKey, JsonConvert.SerializeObject(new[] { Sync("stored-1", 60) }));
             Load("Blank");
             // the retry thread resends it: allow it real time
             bool received = false;
@@ -191,7 +191,7 @@ namespace Dravotix.Tests
         public void TheRetryPassHoldsRequestsFor30SecondsAndKeepsFailedOnes()
         {
             SignIn();
-            HjInit.requestDataList = new[] { Receipt("fresh", 0), Receipt("old-ok", 31), Receipt("old-down", 31) };
+            HjInit.requestDataList = new[] { Sync("fresh", 0), Sync("old-ok", 31), Sync("old-down", 31) };
             Manager.Init();
             Manager.DoRetry(); // under 30 s: back to the tail
             Assert.Equal(new[] { "old-ok", "old-down", "fresh" }, Retry);
@@ -203,14 +203,25 @@ namespace Dravotix.Tests
             Manager.DoRetry();
             Assert.DoesNotContain("old-down", Retry);
             Assert.True(RunUntil(() => Retry.Contains("old-down")));
+            Run(0.5f);
+            Assert.Equal(new[] { "fresh", "old-down" }, Retry); // queued once, with its first time
+            Assert.True(((Queue<HjRequestData>)Field("queueRetry")).Last().requestTime < DateTime.Now.AddSeconds(-30));
             Assert.False(Received("fresh"));
+
+            Environment.SetEnvironmentVariable("DRAVOTIX_SERVER", Server.BaseUrl);
+            Manager.DoRetry();
+            Manager.DoRetry();
+            Assert.True(RunUntil(() => Received("old-down")));
+            Run(0.5f);
+            Assert.Equal(new[] { "fresh" }, Retry);
+            Assert.Single(Requests("unity_sync/sync"), r => r.Body.Contains("old-down"));
         }
 
         [Fact]
         public void NothingIsTakenFromTheQueueWhileOffline()
         {
             SignIn();
-            HjInit.requestDataList = new[] { Receipt("old-1", 60) };
+            HjInit.requestDataList = new[] { Sync("old-1", 60) };
             Manager.Init();
             G.offline = true;
             Manager.DoRetry();

@@ -300,6 +300,13 @@ namespace Dravotix.Stubs
                 stored["received_at"] = now;
                 account.SyncedOf(resource).Add(stored);
                 count++;
+                // A synced profile is what the server answers for that uuid from then on.
+                if (resource == "DataProfile" && _profiles.TryGetValue((string)item["uuid"] ?? "", out Profile profile))
+                {
+                    profile.Nickname = (string)item["nickname"] ?? profile.Nickname;
+                    profile.Birthday = (string)item["birthday"] ?? profile.Birthday;
+                    profile.Sex = (int?)item["sex"] ?? profile.Sex;
+                }
             }
             return Ok(new JObject { ["resource"] = resource, ["count"] = count });
         }

@@ -169,19 +169,21 @@ namespace Com.Dravotix
                         // the callback.
                         Persistent();
                         Debug.Log("重试 [" + requestData.method + "] [" + requestData.requestUuid + "] " + requestData.url);
+                        // Sent without a uuid, so HjRequest does not track it as a new entry: only
+                        // RequestFinishedWrapper re-queues it, once, with its first requestTime.
                         switch (requestData.method)
                         {
                             case HjRequestData.RequestMethod.GET:
                                 HjRequest.Get(
                                     requestData.url,
                                     RequestFinishedWrapper(requestData),
-                                    requestData.requestUuid,
+                                    null,
                                     true,
                                     false
                                 );
                                 break;
                             case HjRequestData.RequestMethod.POST:
-                                HjRequest.Post(requestData.url, requestData.json, RequestFinishedWrapper(requestData), requestData.requestUuid, true);
+                                HjRequest.Post(requestData.url, requestData.json, RequestFinishedWrapper(requestData), null, true);
                                 break;
                             default:
                                 Debug.Log("未知的RequestMethod " + requestData.method);
