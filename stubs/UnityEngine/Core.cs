@@ -46,13 +46,11 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) { return false; }
         public static int touchCount { get { return 0; } }
         /// Host API: a tap at a screen point; GetMouseButtonUp(0) is true during the next frame.
-        public static void Tap(Vector3 screenPoint) { mousePosition = screenPoint; mouseUp = true; }
+        public static void Tap(Vector3 screenPoint) { mousePosition = screenPoint; mouseUp = true; tapFrame = EngineHost.FrameCount; }
         static int tapFrame = -1;
         internal static void EndFrame()
         {
-            if (!mouseUp) return;
-            if (tapFrame < 0) { tapFrame = EngineHost.FrameCount; return; }
-            mouseUp = false; tapFrame = -1;
+            if (EngineHost.FrameCount > tapFrame) mouseUp = false;
         }
         internal static void Reset() { mouseUp = false; tapFrame = -1; mousePosition = Vector3.zero; }
     }
