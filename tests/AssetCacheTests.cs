@@ -79,10 +79,11 @@ namespace Dravotix.Tests
         [Fact]
         public void PreloadAssetCachesFromTheGivenUrlOrTheTable()
         {
+            Cache.PreloadAsset("books_math", "https://resources.example/api/v3/books/books_math.json"); // before any table
+            Assert.True(RunUntil(() => Cache.assetVersions.ContainsKey("books_math")));
             Sync();
-            Cache.PreloadAsset("books_math", "https://resources.example/api/v3/books/books_math.json");
             Cache.PreloadAsset("award_rules");
-            Assert.True(RunUntil(() => Cache.assetVersions.ContainsKey("books_math") && Cache.assetVersions.ContainsKey("award_rules")));
+            Assert.True(RunUntil(() => Cache.assetVersions.ContainsKey("award_rules")));
             Dictionary<string, JObject> stored = Stored();
             Assert.Equal(0, (int)stored["books_math"]["version"]);
             Assert.Equal(1, (int)stored["award_rules"]["version"]);

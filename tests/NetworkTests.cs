@@ -87,6 +87,11 @@ namespace Dravotix.Tests
             HjAPI.GetProfileInfo(j => profile = j);
             Assert.True(RunUntil(() => profile == null));
             Assert.Equal(1, NetworkChecks());
+
+            object loggedIn = null; // a login that never gets through is reported as failed
+            MessageDispatcher.AddListener("EVT_ACCOUNT_SAVED", m => loggedIn = ((Hashtable)m.Data)["IsSuccess"]);
+            HjAPI.LoginWithCode("code-n");
+            Assert.True(RunUntil(() => false.Equals(loggedIn)));
         }
 
         [Fact]

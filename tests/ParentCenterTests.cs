@@ -135,6 +135,11 @@ public class ParentCenterTests : HomeSceneTest
         Assert.True(view.Visible && On("WebviewToolbar"));
         Pc.HideVipDetail();
         Assert.False(view.Visible || On("WebviewToolbar"));
+        Pc.ShowVipDetail(); // the page closes itself, then the toolbar's close is tapped
+        EngineHost.Step();
+        Find("UniWebView").GetComponent<UniWebView>().RequestClose();
+        Pc.HideVipDetail();
+        Assert.False(On("WebviewToolbar"));
         Pc.ClickDoc();
         Assert.Equal("https://www.example/terms_of_service", Application.LastOpenedUrl);
 

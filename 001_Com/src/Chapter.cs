@@ -215,6 +215,7 @@ public class Chapter : MonoBehaviour{
 			JObject rules = HjGlobal.GetInstance().awardRules;
 			if(null == rules){
 				HjUtil.InitLoadAwardRule();
+				rules = HjGlobal.GetInstance().awardRules;
 			}
 			// Award results hold a "prizes" list of tables with "kind", "count" and "prize"
 			// entries.
@@ -243,6 +244,8 @@ public class Chapter : MonoBehaviour{
 
 		}catch(Exception e){
 			Debug.Log (e.ToString ());
+			// The overlay is taken down again, so the map takes taps.
+			HidePopBk ();
 		}
 	}
 
@@ -264,9 +267,9 @@ public class Chapter : MonoBehaviour{
 		if(HjGlobal.GetInstance().chapterDayIdx == studyMapProgress.dayIdx) {
 			// Only the day the learner is on starts at the reached level. Other days start at
 			// level 0.
-			MoveToLevel (studyMapProgress.levelIdx, pathPercentages [studyMapProgress.levelIdx]);
+			lastMoveTween = MoveToLevel (studyMapProgress.levelIdx, pathPercentages [studyMapProgress.levelIdx]);
 		} else {
-			MoveToLevel (0, pathPercentages [0]);
+			lastMoveTween = MoveToLevel (0, pathPercentages [0]);
 		}
 	}
 
@@ -455,6 +458,7 @@ public class Chapter : MonoBehaviour{
 				imageGo.GetComponent<ProceduralImage>().sprite = HjUtil.texture2Sprite (texture);
 			}
 		}
+		www.Dispose ();
 	}
 
 	void animationLevelPop(){
@@ -649,9 +653,9 @@ public class Chapter : MonoBehaviour{
 
 			bool isGift = IsGiftPoint(idx);
 			GameObject point;
-			// The gift prefab is used only for gift levels not yet reached. A passed gift level
-			// shows an ordinary point but keeps isGift.
-			if(isGift && studyMapProgress.levelIdx < idx){
+			// The gift prefab is used only for gift levels not yet reached. A passed gift level, or
+			// any gift on a day already passed, shows an ordinary point but keeps isGift.
+			if(isGift && HjGlobal.GetInstance().chapterDayIdx >= studyMapProgress.dayIdx && studyMapProgress.levelIdx < idx){
 				point = UnityEngine.Object.Instantiate (Resources.Load ("gui/MapGiftPoint")) as GameObject;
 				point.name = "MapGiftPoint";
 				point.transform.localScale = new Vector3 (1.2f, 1.2f, 1f);
@@ -971,6 +975,7 @@ public class Chapter : MonoBehaviour{
 				avatar.sprite = HjUtil.texture2Sprite (texture);
 			}
 		}
+		www.Dispose ();
 	}
 
 	public void GoCenter(){
@@ -1250,7 +1255,7 @@ public class Chapter : MonoBehaviour{
 		}else if(studyMapProgress.levelIdx == 0){
 			GoChapterByIdx(HjGlobal.GetInstance().chapterDayIdx+1);
 		}else{
-			MoveToLevel (studyMapProgress.levelIdx, pathPercentages [studyMapProgress.levelIdx]);
+			lastMoveTween = MoveToLevel (studyMapProgress.levelIdx, pathPercentages [studyMapProgress.levelIdx]);
 			RefreshMapPoint ();
 			HidePopBk (false);
 		}

@@ -58,16 +58,17 @@ public class HomeController : MonoBehaviour
 
     public void OnStartDrag()
     {
+        StopCoroutine("SetDragging");
         dragging = true;
     }
 
     public void OnEndDrag()
     {
-        StartCoroutine(SetDragging());
+        StartCoroutine("SetDragging");
     }
 
     /// <summary>
-    /// Started from OnEndDrag; several quick drags can leave more than one of these running.
+    /// Started from OnEndDrag; a new drag stops it, so it cannot clear the flag mid-drag.
     /// </summary>
     private IEnumerator SetDragging()
     {

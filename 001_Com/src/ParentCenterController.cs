@@ -154,6 +154,7 @@ public class ParentCenterController : MonoBehaviour
             Texture2D t2d = ((DownloadHandlerTexture)www.downloadHandler).texture;
             img.sprite = HjUtil.texture2Sprite(t2d);
         }
+        www.Dispose();
     }
 
     void OnAccountSaved(IMessage rMessage)
@@ -435,6 +436,7 @@ public class ParentCenterController : MonoBehaviour
         if (webView)
         {
             webView.Hide(true);
+            Destroy(webView.gameObject);
         }
     }
 
@@ -499,8 +501,12 @@ public class ParentCenterController : MonoBehaviour
     public void HideVipDetail()
     {
         webviewToolbar.SetActive(false);
-        webView.Hide();
-        Destroy(webView);
+        // The page may have closed the view itself already (OnShouldClose).
+        if (webView)
+        {
+            webView.Hide();
+            Destroy(webView.gameObject);
+        }
         webView = null;
     }
 
@@ -924,6 +930,9 @@ public class ParentCenterController : MonoBehaviour
 
     private void LoadAndroidObject()
     {
+        // The Android bridge exists only on the phone; elsewhere jo stays null.
+        if (Application.platform != RuntimePlatform.Android)
+            return;
         AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
         jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
     }

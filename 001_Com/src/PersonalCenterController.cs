@@ -144,7 +144,7 @@ public class PersonalCenterController : MonoBehaviour
     {
         HjRequest.ListModels("Award", delegate(HTTPRequest req, HTTPResponse resp)
         {
-            if (resp.StatusCode == 200 || resp.StatusCode == 304)
+            if (resp != null && (resp.StatusCode == 200 || resp.StatusCode == 304))
             {
                 JObject json = HjUtil.ParseJson(resp.DataAsText);
                 awards = (JArray)json["data"];
@@ -239,6 +239,10 @@ public class PersonalCenterController : MonoBehaviour
             icon.transform.Find("prize").GetComponent<Image>().sprite = you;
             icon.transform.SetParent(parent);
             icon.transform.localScale = Vector3.one;
+        }
+        else
+        {
+            Destroy(icon);
         }
     }
 

@@ -32,7 +32,8 @@ public class PetController : MonoBehaviour
         targetAnimation.AnimationName = "eat";
         // Random idle is paused so it cannot replace the action animation before it has played.
         characterSpineIdle.EnableRandomAnimation = false;
-        StartCoroutine(reEnableRandomAnimation());
+        StopCoroutine("reEnableRandomAnimation");
+        StartCoroutine("reEnableRandomAnimation");
 
     }
 
@@ -41,7 +42,8 @@ public class PetController : MonoBehaviour
         HjUtil.PlayAudio(SFXAudioSource, sleepAudio, false);
         targetAnimation.AnimationName = "sleep";
         characterSpineIdle.EnableRandomAnimation = false;
-        StartCoroutine(reEnableRandomAnimation());
+        StopCoroutine("reEnableRandomAnimation");
+        StartCoroutine("reEnableRandomAnimation");
     }
 
     public void petActionShower()
@@ -49,7 +51,8 @@ public class PetController : MonoBehaviour
         HjUtil.PlayAudio(SFXAudioSource, showerAudio, false);
         targetAnimation.AnimationName = "bath";
         characterSpineIdle.EnableRandomAnimation = false;
-        StartCoroutine(reEnableRandomAnimation());
+        StopCoroutine("reEnableRandomAnimation");
+        StartCoroutine("reEnableRandomAnimation");
     }
 
     public void petActionPlay()
@@ -57,12 +60,13 @@ public class PetController : MonoBehaviour
         HjUtil.PlayAudio(SFXAudioSource, playAudio, false);
         targetAnimation.AnimationName = "top";
         characterSpineIdle.EnableRandomAnimation = false;
-        StartCoroutine(reEnableRandomAnimation());
+        StopCoroutine("reEnableRandomAnimation");
+        StartCoroutine("reEnableRandomAnimation");
     }
 
     /// <summary>
-    /// Rapid taps start overlapping coroutines; the first to finish re-enables random idle about
-    /// three seconds after the earliest tap, possibly cutting a later action short.
+    /// Each action stops the earlier wait, so random idle comes back three seconds after the
+    /// latest tap.
     /// </summary>
     System.Collections.IEnumerator reEnableRandomAnimation()
     {

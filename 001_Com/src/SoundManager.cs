@@ -31,8 +31,11 @@ public class SoundManager: MonoBehaviour {
 	}
 
 	public void GlobalStopMusic() {
-		if (musicSource != null)
+		// The clip is let go, so playing the same clip again starts it.
+		if (musicSource != null) {
 			musicSource.Stop();
+			musicSource.clip = null;
+		}
 	}
 
 	public void GlobalPauseMusic() {

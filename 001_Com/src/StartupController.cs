@@ -110,6 +110,9 @@ public class StartupController : MonoBehaviour
 
     void LoadAndroidObject()
     {
+        // The Android bridge exists only on the phone; elsewhere jo stays null.
+        if (Application.platform != RuntimePlatform.Android)
+            return;
         AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
         jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
     }
@@ -290,10 +293,12 @@ public class StartupController : MonoBehaviour
     public void closeQrcode()
     {
         QrcodePopGo.SetActive(false);
-        // Throws if the view was already released, for example after OnShouldClose or a second
-        // close.
-        webView.Hide();
-        Destroy(webView);
+        // The view may be released already, for example after OnShouldClose or a second close.
+        if (webView)
+        {
+            webView.Hide();
+            Destroy(webView.gameObject);
+        }
         webView = null;
     }
 

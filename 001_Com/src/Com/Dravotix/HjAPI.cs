@@ -49,7 +49,7 @@ namespace Com.Dravotix
         {
             ApiGetModel("StudyStatus", OnAfterLoadAssetFinishedWrap(jsonData =>
                 {
-                    if (jsonData["data"] != null)
+                    if (jsonData != null && jsonData["data"] != null)
                     {
                         foreach (var item in jsonData["data"])
                         {
@@ -282,7 +282,11 @@ namespace Com.Dravotix
                         else
                         {
                             HjUtil.DoNetwordCheck();
-                            if (onAssetLoaded != null)
+                            if (onFailCallback != null)
+                            {
+                                onFailCallback(null);
+                            }
+                            else if (onAssetLoaded != null)
                             {
                                 onAssetLoaded(null);
                             }

@@ -203,7 +203,8 @@ namespace Com.Dravotix
         /// null.
         /// </summary>
         public int VersionForIdentifier(string identifier) {
-            JObject versions = assetVersions[assetVersionIdentifier];
+            JObject versions = null;
+            assetVersions.TryGetValue(assetVersionIdentifier, out versions);
             if (versions == null) {
                 return 0;
             }

@@ -241,7 +241,7 @@ namespace Com.Dravotix
             {
                 onRequestFinished = DefaultOnRequestFinished;
             }
-            string url = HjGlobal.kidsApiBase + "/request_sms_verify?phone=" + phone;
+            string url = HjGlobal.kidsApiBase + "/request_sms_verify?phone=" + Uri.EscapeDataString(phone);
             Get(url, onRequestFinished, null, false);
         }
 

@@ -5,6 +5,7 @@ using UnityEngine;
 using BestHTTP;
 using Newtonsoft.Json;
 using System.Threading; // 引入线程相关命名空间
+using System.Runtime.CompilerServices;
 
 namespace Com.Dravotix
 {
@@ -13,6 +14,8 @@ namespace Com.Dravotix
         private static HjRequestQueueManager _instance = null;
         private static readonly System.Object _syslock = new System.Object();
 
+        // The retry thread and the main thread share both: the methods that read or change them
+        // lock this instance (MethodImplOptions.Synchronized).
         private Dictionary<string, HjRequestData> dictProcessings = new Dictionary<string, HjRequestData>();
         private Queue<HjRequestData> queueRetry = new Queue<HjRequestData>();
 
@@ -41,6 +44,7 @@ namespace Com.Dravotix
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddProcessing(HjRequestData requestData) 
         {
             // A duplicate uuid is ignored and the first entry stays.
@@ -55,6 +59,7 @@ namespace Com.Dravotix
         }
 
         // 处理完成，从 dictProcessings 移动到 queueRetry
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void MoveToQueue(string requestUuid)
         {
             Debug.Log("MoveToQueue " + requestUuid);
@@ -71,6 +76,7 @@ namespace Com.Dravotix
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void MarkProcessed(string requestUuid)
         {
             if (dictProcessings.ContainsKey(requestUuid))
@@ -101,6 +107,7 @@ namespace Com.Dravotix
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Persistent()
         {
             // Serializes now on the calling thread, so later queue changes don't alter what this
@@ -116,6 +123,7 @@ namespace Com.Dravotix
             );
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public HjRequestQueueManager Init()
         {
             HjLocal.LoadCurrentAccount();
@@ -132,6 +140,7 @@ namespace Com.Dravotix
             return this;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DoRetry()
         {
             // While offline nothing is dequeued, so the queue and its saved copy stay as they are.
