@@ -69,6 +69,9 @@ namespace Dravotix.Tests
             return check;
         }
 
+        /// The check's request runs on a worker thread (which may wait for the pool): each frame gives it real time.
+        static bool RunChecks(Func<bool> condition) { return RunUntil(() => { System.Threading.Thread.Sleep(2); return condition(); }, 120f); }
+
         static int NetworkChecks() { return GameObject.Find("Canvas").transform.Cast<Transform>().Count(t => t.name == "NetworkCheck"); }
 
         [Fact]
@@ -102,18 +105,40 @@ namespace Dravotix.Tests
             NetworkCheck check = Check(closed);
             Transform ui = check.transform.Find("ui");
             ui.localPosition = new Vector3(0, -120, 0); // the bar waits below the screen
-            Run(1f);
+            Assert.True(RunChecks(() => EngineHost.Logged("hjlog, no network")));
             Assert.False(G.offline);
 
-            Run(2.7f); // the second check fails
-            Assert.True(G.offline);
+            Assert.True(RunChecks(() => G.offline)); // the second check fails
+            Run(0.7f);
             Assert.Equal(0f, ui.localPosition.y, 3);
             Assert.Equal("nonetwork", Component<AudioSource>("GlobalSoundManager").clip.name);
 
             Check(Server.BaseUrl + "/");
             int before = builds;
-            Assert.True(RunUntil(() => !G.offline, 4f));
+            Assert.True(RunChecks(() => !G.offline));
             Assert.True(RunUntil(() => builds == before + 1, 1f));
+        }
+
+        [Fact]
+        public void AnOnlineCheckKeepsTheSceneAndASilentSiteKeepsTheFramesRunning()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start(); // takes connections, never answers
+            Load("Net");
+            HjUtil.DoNetwordCheck(); // the first check fails, no bar shown
+            Check(Server.BaseUrl + "/");
+            int before = builds;
+            Assert.True(RunChecks(() => EngineHost.Logged("hjlog, online")));
+            Run(1f);
+            Assert.Equal(before, builds);
+
+            Check("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            HjUtil.PauseNetworkCheck();
+            HjUtil.ContinueNetworkCheck(); // checks again
+            Run(1f);
+            silent.Stop();
+            Assert.True(clock.Elapsed.TotalSeconds < 10);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace Dravotix.Tests
         {
             SignIn(vip: true);
             UniWebView view = OpenGameCenter();
+            Assert.False(UniWebView.WebContentsDebuggingEnabled); // a release build
             Tap(Child("Canvas/TopScrollView/Content", 1));
             Assert.Equal("https://app.example/api/v1/scenes/gm-202/a.html?unity=1&weixin=1&pop=0&access_token=token-6&game_level=2&music_x=100", view.Url);
             Assert.True(LoadingShown());

@@ -194,6 +194,7 @@ public class GameController : MonoBehaviour
                 trans.Find("Avatar").GetComponent<ProceduralImage>().sprite = HjUtil.texture2Sprite(aTexture2D);
             }
         }
+        www.Dispose();
     }
 
     public void GoPlayScene(GameObject levelGo, JToken level)

@@ -90,8 +90,8 @@ public class HjWebview : MonoBehaviour
             }
         }
 
-        // Enable Web Developper Debug
-        UniWebView.SetWebContentsDebuggingEnabled(true);
+        // Enable Web Developper Debug in debug builds only
+        UniWebView.SetWebContentsDebuggingEnabled(Debug.isDebugBuild);
 
         // Enable Log to see JS Error
         UniWebViewLogger.Instance.LogLevel = UniWebViewLogger.Level.Verbose;

@@ -254,7 +254,8 @@ public class LibraryController : MonoBehaviour
         {
             // If the title image fails to load, the category's text title and a local placeholder
             // image are shown instead.
-            SetDefaultCategoryTitle(groupItem, trans);
+            if (trans != null)
+                SetDefaultCategoryTitle(groupItem, trans);
         }
         else
         {
@@ -265,6 +266,7 @@ public class LibraryController : MonoBehaviour
                 imgCom.enabled = true;
             }
         }
+        www.Dispose();
     }
 
     /// <summary>
@@ -355,6 +357,7 @@ public class LibraryController : MonoBehaviour
                 }
             }
         }
+        www.Dispose();
     }
 
     private void InitBookShelfR(JToken groupItem, int idx) {

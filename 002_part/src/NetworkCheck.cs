@@ -32,9 +32,11 @@ public class NetworkCheck : MonoBehaviour
     /// <returns></returns>
     IEnumerator CheckConnection(string url)
     {
-        // GetHtmlFromUri is a blocking request on the main thread. It returns null on any
-        // exception or on a status outside 200–298.
-        if (GetHtmlFromUri(url) == null)
+        // GetHtmlFromUri is a blocking request, so it runs off the main thread while this waits a
+        // frame at a time. It returns null on any exception or on a status outside 200–298.
+        var check = System.Threading.Tasks.Task.Run(() => GetHtmlFromUri(url));
+        while (!check.IsCompleted) yield return null;
+        if (check.Result == null)
         {
             retryCount++;
 
@@ -58,9 +60,9 @@ public class NetworkCheck : MonoBehaviour
         {
             Debug.Log("----hjlog, online");
             HjGlobal.GetInstance().offline = false;
-            // Any success reloads the active scene after the hide animation, even if no offline UI
-            // was shown. OnEnable then starts the check again.
-            StartCoroutine(HideNetworkUI());
+            // A success after the offline UI was shown hides it and reloads the active scene.
+            if (uiShowed)
+                StartCoroutine(HideNetworkUI());
             yield return null;
         }
     }
@@ -79,7 +81,7 @@ public class NetworkCheck : MonoBehaviour
 
     public string GetHtmlFromUri(string resource)
     {
-        string html = string.Empty;
+        string html = null;
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(resource);
         try
         {

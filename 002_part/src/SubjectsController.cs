@@ -69,8 +69,8 @@ public class SubjectsController : MonoBehaviour
             var studyMapId = (int)HjGlobal.GetInstance().currentProfile.current_study_map_id;
 
             var categories = jsonData["categories"];
-            // When the profile's current map is found, its subject is shown; if no subject
-            // contains it, English is shown by default.
+            // When the profile's current map is found in one of the three subjects, that subject is
+            // shown; otherwise English is shown by default.
             foreach (JProperty subjectProp in categories)
             {
                 var subjectName = subjectProp.Name;
@@ -79,9 +79,9 @@ public class SubjectsController : MonoBehaviour
                 {
                     if ((int)level["id"] == studyMapId)
                     {
-                        found = true;
                         if (subjectName == "english")
                         {
+                            found = true;
                             LoadSubject("english");
                             // These breaks leave only the inner loop, so the outer loop keeps
                             // scanning the remaining subjects.
@@ -89,10 +89,12 @@ public class SubjectsController : MonoBehaviour
                         }
                         else if (subjectName == "chinese")
                         {
+                            found = true;
                             LoadSubject("chinese");
                             break;
                         }
                         else if(subjectName == "math"){
+                            found = true;
                             LoadSubject("math");
                             break;
                         }

@@ -186,6 +186,7 @@ public class TextbookController : MonoBehaviour {
 				img.enabled = true;
 			}
 		}
+		www.Dispose ();
 	}
 
 	void InitBookShelfM(JArray books,int idx)
@@ -247,6 +248,7 @@ public class TextbookController : MonoBehaviour {
 					);
 				}
 			}
+			www.Dispose();
 		}
 
 		void DisplayStudyMap(JToken book,Transform trans)
@@ -376,6 +378,7 @@ public class TextbookController : MonoBehaviour {
 					trans.Find("avatar").GetComponent<ProceduralImage>().sprite = HjUtil.texture2Sprite (tex);
 				}
 			}
+			www.Dispose();
 		}
 
 	public void GoBack(){

@@ -29,6 +29,8 @@ namespace UnityEngine
         }
         /// The tests turn the console echo off; the lines are still kept in EngineHost.Log.
         public static bool Quiet;
+        /// False, as in a release build.
+        public static bool isDebugBuild;
         public static void Log(object message) { Write("", message); }
         public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
         public static void LogWarning(object message) { Write("[warning] ", message); }
