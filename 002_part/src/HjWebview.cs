@@ -360,6 +360,9 @@ public class HjWebview : MonoBehaviour
 
     void LoadAndroidObject()
     {
+        // The Android bridge exists only on the phone; elsewhere jo stays null.
+        if (Application.platform != RuntimePlatform.Android)
+            return;
         AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
         //进度课启动的时候保存下实例
         jo = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
