@@ -132,6 +132,8 @@ namespace Dravotix.Tests
             Run(1f);
             Assert.Equal(before, builds);
 
+            HjUtil.DoNetwordCheck(); // the next request out of retries checks anew: the bar after two failures
+            Assert.True(RunChecks(() => G.offline));
             Check("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
             var clock = System.Diagnostics.Stopwatch.StartNew();
             HjUtil.PauseNetworkCheck();

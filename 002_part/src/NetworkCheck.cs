@@ -60,9 +60,12 @@ public class NetworkCheck : MonoBehaviour
         {
             Debug.Log("----hjlog, online");
             HjGlobal.GetInstance().offline = false;
-            // A success after the offline UI was shown hides it and reloads the active scene.
+            // A success after the offline UI was shown hides it and reloads the active scene;
+            // otherwise the check goes away, so the next DoNetwordCheck starts a new one.
             if (uiShowed)
                 StartCoroutine(HideNetworkUI());
+            else
+                Destroy(gameObject);
             yield return null;
         }
     }
