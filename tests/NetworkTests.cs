@@ -184,7 +184,7 @@ namespace Dravotix.Tests
         {
             G.currentAccount.accessToken = "token-q";
             bool done = false;
-            HjRequest.OneStudyMap(47, (req, resp) => done = true);
+            HjRequest.UpdateCurrentStudyMap(47, (req, resp) => done = true);
             HjRequestData held = Processing.Values.Single();
             Assert.Contains("update_current_study_map_id", held.url);
             Assert.True(RunUntil(() => done));

@@ -329,7 +329,7 @@ public class SubjectsController : MonoBehaviour
 
         Debug.Log(string.Format("---cccc, 切换到: {0}", studyMapId));
         // The server call's result is not acted on; the local switch stands whatever the response.
-        HjRequest.OneStudyMap(studyMapId, (HTTPRequest req, HTTPResponse resp) =>
+        HjRequest.UpdateCurrentStudyMap(studyMapId, (HTTPRequest req, HTTPResponse resp) =>
         {
             var state = req.State;
             if (state == HTTPRequestStates.Finished){

@@ -206,23 +206,23 @@ namespace Com.Dravotix
             }
 
             string uuid = null;
-            bool shouldRetry = true;
+            bool needAuthorize = true;
             string query = HjRequest.BuildQuerystring(queryData);
             url += "?" + query;
             Debug.Log("---hjlog api get: " + url);
-            HjRequest.Get(url, onRequestFinished, uuid, shouldRetry);
+            HjRequest.Get(url, onRequestFinished, uuid, needAuthorize);
         }
 
-        static void ApiPost(string url, Dictionary<string, string> data, OnRequestFinishedDelegate onRequestFinished, string reqeustUuid = null)
+        static void ApiPost(string url, Dictionary<string, string> data, OnRequestFinishedDelegate onRequestFinished, string requestUuid = null)
         {
             data.Add("client_id", "YOUR_CLIENT_ID");
             data.Add("source", "appbeike");
             string json = JsonConvert.SerializeObject(data);
-            var shouldRetry = false;
+            var needAuthorize = false;
 
             Debug.Log("---hjlog api post: " + url);
 
-            HjRequest.Post(url, json, onRequestFinished, reqeustUuid, shouldRetry);
+            HjRequest.Post(url, json, onRequestFinished, requestUuid, needAuthorize);
         }
 
         ///////////////
@@ -273,7 +273,7 @@ namespace Com.Dravotix
                         Debug.LogWarning("Request Finished with Error! " + (req.Exception != null ? (req.Exception.Message + "\n" + req.Exception.StackTrace) : "No Exception"));
 
                         int retryCount = req.Tag == null ? 0 : (int)req.Tag;
-                        if (retryCount++ < 3)
+                        if (retryCount++ < HjConst.NETWORK_RETRY)
                         {
                             Debug.Log($"---hjlog, network retry {retryCount}");
                             req.Tag = retryCount;

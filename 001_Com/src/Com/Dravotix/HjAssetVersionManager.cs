@@ -169,9 +169,9 @@ namespace Com.Dravotix
                 }
                 var url = assetVersion["url"].ToString();
                 var localAssetVersion = kv.Value; // {"data":{"version":1,"rule_id":0,"content":"data base64"},"version":2}
-                int currentCachedVersion = VersionForIdentifier(identifier);
-                int latestVersion = (int)localAssetVersion["version"];
-                if (currentCachedVersion > latestVersion) {
+                int serverVersion = VersionForIdentifier(identifier);
+                int cachedVersion = (int)localAssetVersion["version"];
+                if (serverVersion > cachedVersion) {
                     DoLoad(identifier, url);
                 }
             }

@@ -607,21 +607,21 @@ namespace Com.Dravotix
                         }
                         else
                         {
-                            JToken result = json["profile"] as JToken;
+                            JToken result = json["profile"];
                             if (result != null)
                             {
                                 var profile = HjGlobal.GetInstance().currentProfile;
 
                                 var current_study_map_id = result["current_study_map_id"] as JValue;
-                                int s_id;
+                                int remoteStudyMapId;
                                 // The study map is switched only when the server's id parses and
                                 // differs from the local one, which avoids a redundant
                                 // SetCurrentStudyMap call.
-                                if (current_study_map_id != null && int.TryParse(current_study_map_id.ToString(), out s_id))
+                                if (current_study_map_id != null && int.TryParse(current_study_map_id.ToString(), out remoteStudyMapId))
                                 {
-                                    if (profile.current_study_map_id != s_id)
+                                    if (profile.current_study_map_id != remoteStudyMapId)
                                     {
-                                        HjGlobal.GetInstance().SetCurrentStudyMap(s_id);
+                                        HjGlobal.GetInstance().SetCurrentStudyMap(remoteStudyMapId);
                                     }
                                 }
                                 // The count fields are required. If any of them is missing or not
@@ -668,7 +668,7 @@ namespace Com.Dravotix
         }
 
         //==============切换学习计划
-        public static void OneStudyMap(int studyMapId, OnRequestFinishedDelegate onRequestFinished = null)
+        public static void UpdateCurrentStudyMap(int studyMapId, OnRequestFinishedDelegate onRequestFinished = null)
         {
             if (onRequestFinished == null)
             {

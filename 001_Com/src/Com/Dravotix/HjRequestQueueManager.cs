@@ -63,8 +63,8 @@ namespace Com.Dravotix
         public void MoveToQueue(string requestUuid)
         {
             Debug.Log("MoveToQueue " + requestUuid);
-            string dictJson1 = JsonConvert.SerializeObject(dictProcessings);
-            Debug.Log("dictProcessings " + dictJson1);
+            string dictJson = JsonConvert.SerializeObject(dictProcessings);
+            Debug.Log("dictProcessings " + dictJson);
             if (dictProcessings.ContainsKey(requestUuid))
             {
                 var requestData = dictProcessings[requestUuid];
@@ -157,7 +157,6 @@ namespace Com.Dravotix
                     Debug.Log("Do开始重试： queueRetry.Count " + queueRetry.Count);
                     Debug.Log("Do开始重试： requestData json " + requestData.json);
 
-                    DateTime requestTime = requestData.requestTime;
                     // Skips requests under 30 seconds old: one stamped at t=0 is held back at
                     // t=20s and sent at t=31s.
                     bool shouldSkip = requestData.requestTime > System.DateTime.Now.AddSeconds(-30); // 请求时间不足30s前，不做处理

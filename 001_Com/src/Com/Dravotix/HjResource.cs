@@ -140,7 +140,7 @@ namespace Com.Dravotix
                         // before giving up. After that the network check runs and the callback
                         // gets null.
                         int retry = req.Tag == null ? 0 : (int)req.Tag;
-                        if (retry++ < 3)
+                        if (retry++ < HjConst.NETWORK_RETRY)
                         {
                             Debug.Log(string.Format("---hjlog, network retry {0}", retry));
                             req.Tag = retry;

@@ -86,8 +86,8 @@ namespace Com.Dravotix {
             // The answer is capped at two digits; once full, a key plays an error sound instead of
             // adding a digit.
             if (answer.Length > 1) {
-                AudioClip audioGrab = Resources.Load<AudioClip>("audio/sfx/ui_menu_button_error_04");
-                HjUtil.PlayAudioGlobal(audioGrab);
+                AudioClip errorClip = Resources.Load<AudioClip>("audio/sfx/ui_menu_button_error_04");
+                HjUtil.PlayAudioGlobal(errorClip);
             
             } else {
                 answer = answer + num;

@@ -20,14 +20,14 @@ namespace Com.Dravotix {
 
         public AudioSource SFXAudioSource;
 
-        public delegate void WhateverType(); 
+        public delegate void PopClosedCallback(); 
         /// <summary>
         /// The GameObject must be active, since Unity will not start coroutines on an inactive one.
         /// </summary>
-        public void ShowAwardBeikeCoin(int beikecoin, WhateverType myCallback = null) {
-            StartCoroutine(ShowAwardBeike(beikecoin, myCallback));
+        public void ShowAwardBeikeCoin(int beikecoin, PopClosedCallback onClosed = null) {
+            StartCoroutine(ShowAwardBeike(beikecoin, onClosed));
         }
-        private IEnumerator ShowAwardBeike(int beikecoin, WhateverType myCallback = null) {
+        private IEnumerator ShowAwardBeike(int beikecoin, PopClosedCallback onClosed = null) {
 
             StartCoroutine(PlayBeikeCoinAudio(beikecoin));
 
@@ -51,8 +51,8 @@ namespace Com.Dravotix {
             // object stops its running coroutines.
             yield return new WaitForSeconds(3.5f);
             this.gameObject.SetActive(false);
-            if (myCallback != null) {
-                myCallback();
+            if (onClosed != null) {
+                onClosed();
             }
         }
 
@@ -66,12 +66,12 @@ Debug.Log("----cccc, 7");
             var endSequence = Random.Range(0, 3);   // 0..2
 
             // The clip name follows the count, e.g. 30 loads award/audio/coin/30coin.
-            var randomSoundEffectName = coinCount.ToString() + "coin";
+            var coinSoundName = coinCount.ToString() + "coin";
             // Amounts of 30 or more leave out the closing end_ voice line.
             if (coinCount >= 30) {
                 AudioClip[] audioClipList = new AudioClip[] {
                     (AudioClip)Resources.Load("award/audio/voice/start_" + startSequence),
-                    (AudioClip)Resources.Load("award/audio/coin/" + randomSoundEffectName),
+                    (AudioClip)Resources.Load("award/audio/coin/" + coinSoundName),
                     (AudioClip)Resources.Load("award/audio/coin/beikebi"),
                 };
                 StartCoroutine(HjUtil.PlayAudio(SFXAudioSource, audioClipList));
@@ -79,7 +79,7 @@ Debug.Log("----cccc, 7");
             } else {
                 AudioClip[] audioClipList = new AudioClip[] {
                     (AudioClip)Resources.Load("award/audio/voice/start_" + startSequence),
-                    (AudioClip)Resources.Load("award/audio/coin/" + randomSoundEffectName),
+                    (AudioClip)Resources.Load("award/audio/coin/" + coinSoundName),
                     (AudioClip)Resources.Load("award/audio/coin/beikebi"),
                     (AudioClip)Resources.Load("award/audio/voice/end_" + endSequence),
                 };

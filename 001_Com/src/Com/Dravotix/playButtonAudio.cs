@@ -28,7 +28,7 @@ namespace Com.Dravotix{
              if(_audioBoyClip!=null&&_audioGirlClip!=null)
              {
                  // Sex value 1 picks the boy clip and every other value picks the girl clip.
-                 if(HjGlobal.GetInstance().currentProfile.sex==1)
+                 if(HjGlobal.GetInstance().currentProfile.sex==(int)Profile.GenderType.Male)
                  {
                        _audioSource.clip = _audioBoyClip;
 

@@ -22,12 +22,12 @@ namespace Com.Dravotix
         // Start is called before the first frame update
         void Start()
         {
-            coroutine = WaitAndPrint(WaitTime);
+            coroutine = BlinkLoop(WaitTime);
             StartCoroutine(coroutine);
 
         }
 
-       public  IEnumerator WaitAndPrint(float waitTime)
+       public  IEnumerator BlinkLoop(float waitTime)
         {
             skeletonAnimation = GetComponent<SkeletonAnimation>();
             if (skeletonAnimation == null)
