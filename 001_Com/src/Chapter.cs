@@ -56,7 +56,7 @@ public class Chapter : MonoBehaviour{
 	int currentLevelIdx;
 	MapIcon currentMapIcon;
 	float currentLevelPercent;
-	Vector3 currentLevelPoint;
+	Vector3 characterScreenPoint;
 	bool triggledTarget = false;
 	GameObject hiddedMapPoint;
 	Tween lastMoveTween;
@@ -111,7 +111,7 @@ public class Chapter : MonoBehaviour{
 		LoadStudyMapJSON();
 
 		InitChapter();
-		InitToolbar();
+		InitMask();
 		SetupCamera();
 
 		PlayBackgroundMusic(); 
@@ -263,7 +263,7 @@ public class Chapter : MonoBehaviour{
 	void MoveToTodayPoint(){
 		studyMapProgress = HjGlobal.GetInstance().studyMapProgress;
 		character.gameObject.SetActive (true);
-		initDayLevelPrefab ();
+		InitLevelPop ();
 		if(HjGlobal.GetInstance().chapterDayIdx == studyMapProgress.dayIdx) {
 			// Only the day the learner is on starts at the reached level. Other days start at
 			// level 0.
@@ -273,9 +273,7 @@ public class Chapter : MonoBehaviour{
 		}
 	}
 
-	void InitToolbar(){
-		DataProfile profile = HjGlobal.GetInstance ().currentProfile;
-
+	void InitMask(){
 		maskGo = transform.Find ("Mask").gameObject;
 	}
 
@@ -501,28 +499,28 @@ public class Chapter : MonoBehaviour{
 		FadeSprite ("OvalBk", opacity, duration);
 	}
 
-	void FadeSprite(string name, float opcaity, float duration){
+	void FadeSprite(string name, float opacity, float duration){
 		SpriteRenderer sr = hiddedMapPoint.transform.Find (name).GetComponent<SpriteRenderer> ();
 		// Kill any running fade first, so a quick hide followed by a show does not leave two
 		// tweens fighting over the same alpha.
 		DOTween.Kill(sr);
-		sr.DOFade (opcaity, duration);
+		sr.DOFade (opacity, duration);
 	}
 
 	bool isMapIconBtm(){
-		currentLevelPoint = Camera.main.WorldToScreenPoint (character.position);
+		characterScreenPoint = Camera.main.WorldToScreenPoint (character.position);
 		// When the character is in the upper 49%+ of the screen, the pop-up uses the "Btm" art and
 		// sits below it. Otherwise it uses the "Top" art and sits above.
-		return currentLevelPoint.y > 0.49f * Screen.height;
+		return characterScreenPoint.y > 0.49f * Screen.height;
 	}
 
-	void initDayLevelPrefab(){
+	void InitLevelPop(){
 		levelPop.SetActive (false);
 		Transform borderTransform = levelPop.transform.Find("Border");
 		if(null != borderTransform){
 			Image bImage = borderTransform.gameObject.GetComponent<Image>();
 			JArray colors = (JArray) chapterJson ["pop_color"];
-			Color thecolor = (Color) new Color32((byte) colors[0], (byte) colors[1], (byte) colors[2], (byte) colors[3]);
+			Color thecolor = new Color32((byte) colors[0], (byte) colors[1], (byte) colors[2], (byte) colors[3]);
 			bImage.color = thecolor;
 		}
 
@@ -613,13 +611,13 @@ public class Chapter : MonoBehaviour{
 
 	void InitChapterPath(){
 		studyMapProgress = HjGlobal.GetInstance().studyMapProgress;
-		JArray pathPoints = (JArray) chapterJson ["path"];
+		JArray pathJson = (JArray) chapterJson ["path"];
 
 		pathParent = elements.transform.Find ("Background2").gameObject;
 
-		Vector3[] thePath = new Vector3[((JContainer)pathPoints).Count];
+		Vector3[] thePath = new Vector3[pathJson.Count];
 		int idx = 0;
-		foreach(JToken pair in pathPoints){
+		foreach(JToken pair in pathJson){
 			JArray point = (JArray)pair;
 			thePath [idx] = new Vector3 ((float)point[0], (float)point[1], 0);
 			idx ++;
@@ -645,7 +643,7 @@ public class Chapter : MonoBehaviour{
 		}
 
 		JArray pathColor = (JArray) chapterJson ["path_color"];
-		Color thePathColor = (Color) new Color32((byte) pathColor[0], (byte) pathColor[1], (byte) pathColor[2], (byte) pathColor[3]);
+		Color thePathColor = new Color32((byte) pathColor[0], (byte) pathColor[1], (byte) pathColor[2], (byte) pathColor[3]);
 
 		idx = 0;
 		this.pathPoints = new GameObject[levelCountInDay];
@@ -694,7 +692,7 @@ public class Chapter : MonoBehaviour{
 
 	bool IsGiftPoint(int idx){
 		if (studymapRules != null) {
-			for (int i = 0; i < ((JContainer)studymapRules).Count; i++) {
+			for (int i = 0; i < studymapRules.Count; i++) {
 				int day = (int)studymapRules [i] ["a1"];
 				int level = (int)studymapRules [i] ["a2"];
 				// Rule fields a1 and a2 are 1-based day and level numbers. idx and chapterDayIdx
@@ -772,9 +770,9 @@ public class Chapter : MonoBehaviour{
 		if (character == null) {
 			return;
 		}
-		currentLevelPoint = Camera.main.WorldToScreenPoint (character.position);
-		float x = currentLevelPoint.x;
-		float y = currentLevelPoint.y;
+		characterScreenPoint = Camera.main.WorldToScreenPoint (character.position);
+		float x = characterScreenPoint.x;
+		float y = characterScreenPoint.y;
 
 		bool decideByBtm = isMapIconBtm ();
 		float xFix = decideByBtm ? 50f : 70f;
@@ -782,7 +780,7 @@ public class Chapter : MonoBehaviour{
 		// screenScaleRatio so the gap looks the same on every screen size.
 		float yFix = decideByBtm ? -150f : 150f;
 
-		levelPop.transform.position = new Vector3 (x + xFix*screenScaleRatio, y + yFix*screenScaleRatio, currentLevelPoint.z);
+		levelPop.transform.position = new Vector3 (x + xFix*screenScaleRatio, y + yFix*screenScaleRatio, characterScreenPoint.z);
 	}
 
 	void audioDone(string name, float wait){
@@ -1120,7 +1118,7 @@ public class Chapter : MonoBehaviour{
 			int mIdx = Array.IndexOf(medalNames, prizeName); 
 			// Medal text sits on a sprite sheet of five medals per row, with rows counted from 1.
 			// Index 7, for example, gives row 7/5+1 = 2.
-			int line = (int)(mIdx / 5 + 1);
+			int line = mIdx / 5 + 1;
 			// Each column takes a fifth of the row and the frame starts at its middle. Index 7 has
 			// column 2, so the start frame is (2*2)/10+0.1 = 0.5.
 			float start = (mIdx % 5 * 2) / 10f + 0.1f;
@@ -1152,22 +1150,22 @@ public class Chapter : MonoBehaviour{
 		// Under 30 coins a closing voice line is added. From 30 up the sequence ends after
 		// "beikebi".
 		if (coinCount < 30) {
-			AudioClip[] audioSources =
+			AudioClip[] clips =
 				{
 					Resources.Load<AudioClip>("award/audio/voice/start_" + startNo.ToString()),
 					Resources.Load<AudioClip>("award/audio/coin/" + coin),
 					Resources.Load<AudioClip>("award/audio/coin/beikebi"),
 					Resources.Load<AudioClip>("award/audio/voice/end_" + endNo.ToString())
 				};        
-			StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, audioSources));
+			StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, clips));
 		} else {
-			AudioClip[] audioSources =
+			AudioClip[] clips =
 				{
 					Resources.Load<AudioClip>("award/audio/voice/start_" + startNo.ToString()),
 					Resources.Load<AudioClip>("award/audio/coin/" + coin),
 					Resources.Load<AudioClip>("award/audio/coin/beikebi"),
 				};        
-			StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, audioSources));
+			StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, clips));
 		}
 	}
 
@@ -1176,13 +1174,13 @@ public class Chapter : MonoBehaviour{
 		int startNo = UnityEngine.Random.Range(1,4);
 		int endNo = UnityEngine.Random.Range(0,3);
 
-		AudioClip[] audioSources =
+		AudioClip[] clips =
 			{
 				Resources.Load<AudioClip>("award/audio/voice/start_" + startNo.ToString()),
 				Resources.Load<AudioClip>("award/audio/medal/" + medalName),
 				Resources.Load<AudioClip>("award/audio/voice/medal")
 			};        
-		StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, audioSources));
+		StartCoroutine(HjUtil.PlayAudio (SFXAudioSource, clips));
 	}
 
 	IEnumerator ShowAwardVirtualItem(List<Hashtable> prizes) {
@@ -1195,14 +1193,14 @@ public class Chapter : MonoBehaviour{
 
 		Transform pet = itemsPop.transform.Find ("Pet");
 
-		Vector3 height = new Vector3 (0.5f, 0, 1);
-		Vector3 y = Camera.main.ViewportToWorldPoint (height);
-		pet.position = new Vector3 (y.x + 3.6843f, y.y, y.z);
+		Vector3 viewportPoint = new Vector3 (0.5f, 0, 1);
+		Vector3 worldPoint = Camera.main.ViewportToWorldPoint (viewportPoint);
+		pet.position = new Vector3 (worldPoint.x + 3.6843f, worldPoint.y, worldPoint.z);
 
 		// Pet scale is the inverse of the screen ratio, so the world-space pet keeps its size
 		// relative to the UI.
-		float itemSize = 0.06263125f / screenScaleRatio;
-		pet.localScale = new Vector3 (itemSize, itemSize, 1);
+		float petScale = 0.06263125f / screenScaleRatio;
+		pet.localScale = new Vector3 (petScale, petScale, 1);
 
 		List<GameObject> prizeGos = new List<GameObject> ();
 		int selectedIdx = 0;
@@ -1268,26 +1266,26 @@ public class Chapter : MonoBehaviour{
 		// rule_id is written into the prize table itself, and SaveChoosedPrize reads it back from
 		// there.
 		choosedPrize ["rule_id"] = 1;
-		string name = (string)prize ["prize"];
+		string prizeName = (string)prize ["prize"];
 
 		for (int i = 0; i < prizeGos.Count; i++) {
 			if (i == selectedIdx) {
-				HighlightVirtualItem (prizeGos[i], name);
+				HighlightVirtualItem (prizeGos[i], prizeName);
 			} else {
 				UnHighlightVirtualItem (prizeGos[i]);
 			}
 		}
 	}
 
-	void HighlightVirtualItem(GameObject item, string name){
+	void HighlightVirtualItem(GameObject item, string prizeName){
 		item.transform.Find ("Check/Background").gameObject.SetActive (true);
 		item.transform.Find ("Dot").gameObject.SetActive (true);
 		item.transform.Find ("Check/Checkmark").GetComponent<Image> ().color = Color.white;
 		item.transform.Find ("Background").GetComponent<Image> ().color = new Color (251/255f, 225/255f, 57/255f, 1f);
 
-		AudioClip audioSource = Resources.Load<AudioClip>("award/audio/pet/" + name);
-		if (audioSource != null) {
-			HjUtil.PlayAudio (SFXAudioSource, audioSource);
+		AudioClip clip = Resources.Load<AudioClip>("award/audio/pet/" + prizeName);
+		if (clip != null) {
+			HjUtil.PlayAudio (SFXAudioSource, clip);
 		}
 	}
 
@@ -1322,14 +1320,14 @@ public class Chapter : MonoBehaviour{
 		// A later pan moves cameraPanEndAt forward. The character is only re-followed if no pan
 		// has ended during the last 2.9 of the 3 seconds.
 		if (Time.realtimeSinceStartup - cameraPanEndAt > waitFor - 0.1f) {
-			float waitRange = 6f;
+			float maxDrift = 6f;
 			float shiftDistance = 4f;
 			// The pan target is pulled back only when it drifted more than 6 units from the
 			// character. It then stops 4 units short on the same side instead of snapping onto the
 			// character.
-			if(panTarget.position.x - character.position.x > waitRange){
+			if(panTarget.position.x - character.position.x > maxDrift){
 				panTarget.DOMoveX (character.position.x + shiftDistance, 1.5f);
-			}else if(character.position.x - panTarget.position.x > waitRange){
+			}else if(character.position.x - panTarget.position.x > maxDrift){
 				panTarget.DOMoveX (character.position.x - shiftDistance, 1.5f);
 			}
 			cameraPanStarted = true;

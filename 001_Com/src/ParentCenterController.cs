@@ -317,8 +317,8 @@ public class ParentCenterController : MonoBehaviour
 
         float topMargin = (60f * HjUtil.ScreenScale());
 
-        GameObject gameObject = new GameObject("UniWebView");
-        webView = gameObject.AddComponent<UniWebView>();
+        GameObject webViewGo = new GameObject("UniWebView");
+        webView = webViewGo.AddComponent<UniWebView>();
         webView.Frame = new Rect(0, topMargin, Screen.width, Screen.height - topMargin);
         webView.SetShowSpinnerWhileLoading(true);
         webView.BackgroundColor = new Color(0.2f, 0.2f, 0.2f, 1f);
@@ -446,7 +446,7 @@ public class ParentCenterController : MonoBehaviour
         RawImage avatar = ProfileGo.transform.Find("Avatar").GetComponent<RawImage>();
         DataProfile profile = HjGlobal.GetInstance().currentProfile;
 
-        if (profile.sex == 1)
+        if (profile.sex == (int)Profile.GenderType.Male)
             avatar.texture = Resources.Load<Texture>("images/avatars/avatar_boy");
         else
             avatar.texture = Resources.Load<Texture>("images/avatars/avatar_girl");
@@ -481,8 +481,8 @@ public class ParentCenterController : MonoBehaviour
 
         float topMargin = (60f * HjUtil.ScreenScale());
 
-        GameObject gameObject = new GameObject("UniWebView");
-        webView = gameObject.AddComponent<UniWebView>();
+        GameObject webViewGo = new GameObject("UniWebView");
+        webView = webViewGo.AddComponent<UniWebView>();
         webView.Frame = new Rect(0, topMargin, Screen.width, Screen.height - topMargin);
         webView.SetShowSpinnerWhileLoading(true);
         webView.OnShouldClose += (view) =>
