@@ -18,10 +18,10 @@ public class DoScale_To : MonoBehaviour
         float orgX = transform.localScale.x;
         float orgY = transform.localScale.y;
         // With the defaults, a scale of 1 reaches 1.1 over 2 seconds.
-        float orgW = orgX*scale_per;
-        float orgH = orgY*scale_per;
+        float targetX = orgX*scale_per;
+        float targetY = orgY*scale_per;
 
-        transform.DOScale(new Vector2(orgW,orgH), scale_time).SetEase(myCurve);
+        transform.DOScale(new Vector2(targetX,targetY), scale_time).SetEase(myCurve);
 
     }
 

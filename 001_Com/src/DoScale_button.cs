@@ -20,10 +20,10 @@ public class DoScale_button : MonoBehaviour
         float orgY = myobj.transform.localScale.y;
         // With the default 0.2, a scale of 1 shrinks to 0.2 and then returns to 1, each step
         // taking scale_time.
-        float orgW = orgX*scale_per;
-        float orgH = orgY*scale_per;
+        float targetX = orgX*scale_per;
+        float targetY = orgY*scale_per;
          Sequence sequence = DOTween.Sequence().SetDelay(delaytime);
-        sequence.Append(transform.DOScale(new Vector2(orgW, orgH), (scale_time)).SetEase(Ease.InQuad));
+        sequence.Append(transform.DOScale(new Vector2(targetX, targetY), (scale_time)).SetEase(Ease.InQuad));
         sequence.Append(transform.DOScale(new Vector2(orgX, orgY), (scale_time)).SetEase(Ease.InOutQuad));
     }
 

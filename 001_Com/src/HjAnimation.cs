@@ -32,7 +32,6 @@ public class HjAnimation : MonoBehaviour {
     }
 
     public static void FlipLeftOut(GameObject go) {
-        Vector3 goLocalPos = go.transform.localPosition;
         go.transform.DOLocalMoveX(Screen.width, animDuration).From(0, true);
     }
 
@@ -41,7 +40,6 @@ public class HjAnimation : MonoBehaviour {
     }
 
     public static void FlipRightOut(GameObject go) {
-        Vector3 goLocalPos = go.transform.localPosition;
         go.transform.DOLocalMoveX(-Screen.width, animDuration).From(0, true);
     }
 

@@ -6,8 +6,8 @@ public class HjGui : MonoBehaviour
 	{
 		Transform canvasTrans = GameObject.Find("Canvas").transform;
 
-		GameObject MenuBar = GameObject.Instantiate(Resources.Load("gui/MemberTips")) as GameObject;
-		MenuBar.transform.SetParent(canvasTrans, false);
+		GameObject memberTip = GameObject.Instantiate(Resources.Load("gui/MemberTips")) as GameObject;
+		memberTip.transform.SetParent(canvasTrans, false);
 	}
     
 	public static void ShowLoading()

@@ -1,10 +1,4 @@
 using System.Collections.Concurrent;
-using System.Collections.Concurrent;
-using System.Collections.Concurrent;
-using System.Collections.Concurrent;
-using System.Collections.Concurrent;
-using System.Collections.Concurrent;
-using System.Collections.Concurrent;
 using System;
 using System.Collections;
 using UnityEngine;
@@ -15,9 +9,6 @@ using Com.Dravotix;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine.SceneManagement;
-using System.Threading;
-using System.Collections.Concurrent;
-using System;
 
 /// <summary>
 /// 应用的主要入口脚本，挂载到每一个场景

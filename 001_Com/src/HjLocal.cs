@@ -35,9 +35,7 @@ public static class HjLocal
         // from the profile's current study map id.
         if (current.productIdentifier == null || current.productIdentifier.Length < 2)
         {
-	    	string path_name = HjUtil.study_path_name(currentProfile.current_study_map_id);
-
-	    	current.productIdentifier = path_name;
+	    	current.productIdentifier = HjUtil.study_path_name(currentProfile.current_study_map_id);
 	    }
 
         // Reloads from storage under that identifier, replacing the in-memory object with the
@@ -252,10 +250,10 @@ public static class HjLocal
     }
 
     // DataModel -> Json -> String -> Save(Ordinary)
-    public static void Save(string key, DataModel modal)
+    public static void Save(string key, DataModel model)
     {
         // Models are stored as JSON strings so Get<T> can load a string and deserialize it.
-        string json = JsonConvert.SerializeObject(modal);
+        string json = JsonConvert.SerializeObject(model);
         Save(key, json);
     }
 

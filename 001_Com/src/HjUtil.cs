@@ -154,9 +154,9 @@ public class HjUtil : MonoBehaviour
         return sprites;
     }
 
-    public static void RecordUnitySceneFor(string k)
+    public static void RecordUnitySceneFor(string sceneName)
     {
-        HjGlobal.GetInstance().BackSceneHash[k.ToLower()] = SceneManager.GetActiveScene().name;
+        HjGlobal.GetInstance().BackSceneHash[sceneName.ToLower()] = SceneManager.GetActiveScene().name;
     }
 
     public static string UrlForScene(DataScene scene, string uuid = null)
@@ -222,8 +222,7 @@ public class HjUtil : MonoBehaviour
 
     public static int LevelCountInDay(int dayIdx)
     {
-        int levelCount = ((JArray)HjGlobal.GetInstance().currentStudyJson["levels"][dayIdx.ToString()]).Count;
-        return levelCount;
+        return ((JArray)HjGlobal.GetInstance().currentStudyJson["levels"][dayIdx.ToString()]).Count;
     }
 
     public static DataScene GetSceneOnDayLevel(int dayIdx, int levelIdx)
@@ -322,8 +321,7 @@ public class HjUtil : MonoBehaviour
         }
         if (!String.IsNullOrEmpty(jsonString))
         {
-            JObject o = ParseJson(jsonString);
-            HjGlobal.GetInstance().awardRules = o;
+            HjGlobal.GetInstance().awardRules = ParseJson(jsonString);
         }
     }
 
@@ -338,8 +336,7 @@ public class HjUtil : MonoBehaviour
     // https://stackoverflow.com/questions/11657363/parsing-json-from-webclient-on-c-sharp
     public static JObject ParseJson(string jsonString)
     {
-        JObject o = JObject.Parse(jsonString);
-        return o;
+        return JObject.Parse(jsonString);
     }
 
     public static JObject ParseResourceJson(string path)
@@ -396,7 +393,6 @@ public class HjUtil : MonoBehaviour
 
     public static void SetFakeDataForTest(bool isBoy)
     {
-        DataAccount account = HjGlobal.GetInstance().currentAccount;
         DataProfile profile = HjGlobal.GetInstance().currentProfile;
 
         if (isBoy)
@@ -474,10 +470,10 @@ public class HjUtil : MonoBehaviour
         return h;
     }
 
-    private static void add_prizes_to_hash(JArray rule_prizes, int rule_id, List<Hashtable> add_to_hash) {
+    private static void add_prizes_to_hash(JArray rule_prizes, int rule_id, List<Hashtable> prizes) {
         for (int i = 0; i < rule_prizes.Count; i++) {
             JToken item = rule_prizes[i];
-            add_to_hash.Add(new Hashtable(){
+            prizes.Add(new Hashtable(){
                 {"item_id", (int)item["i"] },
                 {"kind", (int)item["k"] },
                 {"name", (string)item["n"] },

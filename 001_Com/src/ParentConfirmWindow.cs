@@ -72,8 +72,7 @@ public class ParentConfirmWindow : MonoBehaviour
         popContainer.SetActive(true);
         if (hc != null)
         {
-            HomeController aHc = (HomeController)gameObject.GetComponent(typeof(HomeController));
-            aHc.PopShowed();
+            hc.PopShowed();
         }
     }
 
@@ -90,8 +89,7 @@ public class ParentConfirmWindow : MonoBehaviour
         yield return new WaitForSeconds(0.2f);
         if (hc != null)
         {
-            HomeController aHc = (HomeController)this.gameObject.GetComponent(typeof(HomeController));
-            aHc.PopHided();
+            hc.PopHided();
         }
     }
 }

@@ -135,7 +135,7 @@ public class PersonalCenterController : MonoBehaviour
 
     void initBackground()
     {
-        string whichKind = HjGlobal.GetInstance().currentProfile.sex == 1 ? "BoyCenter" : "GirlCenter";
+        string whichKind = HjGlobal.GetInstance().currentProfile.sex == (int)Profile.GenderType.Male ? "BoyCenter" : "GirlCenter";
         backgroundGo = Instantiate(Resources.Load("center/" + whichKind)) as GameObject;
         characterSpineIdle = backgroundGo.transform.Find("Character").GetComponent<SpineRandomIdle>();
     }
@@ -235,8 +235,8 @@ public class PersonalCenterController : MonoBehaviour
         Dictionary<string, UnityEngine.Sprite> sprites = HjUtil.LoadSprites("award/sprite/MedalSprite");
         if (sprites.ContainsKey(prize))
         {
-            Sprite you = sprites[prize];
-            icon.transform.Find("prize").GetComponent<Image>().sprite = you;
+            Sprite prizeSprite = sprites[prize];
+            icon.transform.Find("prize").GetComponent<Image>().sprite = prizeSprite;
             icon.transform.SetParent(parent);
             icon.transform.localScale = Vector3.one;
         }
@@ -256,8 +256,8 @@ public class PersonalCenterController : MonoBehaviour
         GameObject icon = Instantiate(Resources.Load("award/prefab/VirtualIcon")) as GameObject;
 
         icon.name = prize;
-        Sprite you = sprites[prize];
-        icon.transform.Find("prize").GetComponent<Image>().sprite = you;
+        Sprite prizeSprite = sprites[prize];
+        icon.transform.Find("prize").GetComponent<Image>().sprite = prizeSprite;
         icon.transform.SetParent(parent);
         icon.transform.localScale = Vector3.one;
         string[,] colors = new[,]

@@ -53,7 +53,7 @@ public class PlayerController : MonoBehaviour
                     if (cmd == "scene-back")
                     {
                         Debug.Log("scene back: " + d_scene.uuid);
-                        GoPreviewScene();
+                        GoPreviousScene();
                     }
                     else if (cmd == "hj_scene_done")
                     {
@@ -73,7 +73,7 @@ public class PlayerController : MonoBehaviour
                     HjUtil.UpdateStudyMapGoNext(sceneUUID);
                     MessageDispatcher.SendMessageData("EVT_SCENE_DONE", p, 0f);
 
-                        GoPreviewScene();
+                        GoPreviousScene();
                     }
                 }
             }
@@ -84,15 +84,15 @@ public class PlayerController : MonoBehaviour
     }
 
 
-    void GoPreviewScene()
+    void GoPreviousScene()
     {
 
         // The indexer throws if no "player" entry was ever stored; the null check only covers an
         // entry stored as null.
-        string previewSceneName = HjGlobal.GetInstance().BackSceneHash["player"];
-        if (previewSceneName != null)
+        string previousSceneName = HjGlobal.GetInstance().BackSceneHash["player"];
+        if (previousSceneName != null)
         {
-            Scene backScene = SceneManager.GetSceneByName(previewSceneName);
+            Scene backScene = SceneManager.GetSceneByName(previousSceneName);
             // The back scene is made active before Player is unloaded so an active scene remains.
             SceneManager.SetActiveScene(backScene);
         }
@@ -112,7 +112,7 @@ public class PlayerController : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs even after GoPreviewScene has already closed the view, so CloseWebView must tolerate a
+    /// Runs even after GoPreviousScene has already closed the view, so CloseWebView must tolerate a
     /// null field.
     /// </summary>
     private void OnDestroy()

@@ -86,7 +86,7 @@ public class ProfileEdit : MonoBehaviour
 
     public void SaveProfileClicked()
     {
-        string nickname = fieldNickname.text.ToString();
+        string nickname = fieldNickname.text;
         // Gender code: 1 means boy and 0 means girl; anything other than 1 is treated as girl when
         // shown.
         int sex = 1;
@@ -203,14 +203,14 @@ public class ProfileEdit : MonoBehaviour
 
             // An unparsable part leaves the field value unchanged while the raw text is still
             // shown.
-            if (int.TryParse(year, out int y))
+            if (int.TryParse(year, out int parsed))
             {
-                dataBirthYear = y;
+                dataBirthYear = parsed;
             }
 
-            if (int.TryParse(month, out y))
+            if (int.TryParse(month, out parsed))
             {
-                dataBirthMonth = y;
+                dataBirthMonth = parsed;
             }
 
             birthYear.text = year;
@@ -218,7 +218,7 @@ public class ProfileEdit : MonoBehaviour
             birthYearMonth.text = year + "-" + month;
         }
 
-        if (profile.sex == 1)
+        if (profile.sex == (int)Profile.GenderType.Male)
         {
             toggleGenderBoy.isOn = true;
             toggleGenderGirl.isOn = false;
@@ -241,11 +241,9 @@ public class ProfileEdit : MonoBehaviour
         // saving leads on to Home.
         if (UsedFor == UsedEnum.ParentCenter)
         {
-            InputField inputController = fieldNickname.transform.parent.GetComponent<InputField>();
-
             ProfileNickname.text = profile.nickname;
             RawImage avatarRawImage = ProfileAvatar.GetComponent<RawImage>();
-            if (profile.sex == 1)
+            if (profile.sex == (int)Profile.GenderType.Male)
             {
                 avatarRawImage.texture = Resources.Load<Texture>("images/avatars/avatar_boy");
             }
