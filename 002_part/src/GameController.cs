@@ -116,7 +116,7 @@ public class GameController : MonoBehaviour
 
         for (int b = 0; b < arr.Count; b++)
         {
-            BuildOneGame(arr[b], b);
+            BuildOneCategory(arr[b], b);
         }
 
     }
@@ -125,7 +125,7 @@ public class GameController : MonoBehaviour
     /// The idx argument is not used here; every book of every child is appended to the same
     /// LevelsContainer in JSON order.
     /// </summary>
-    void BuildOneGame(JToken groupItem, int idx)
+    void BuildOneCategory(JToken groupItem, int idx)
     {
         //子菜单
         //根据groupItem的数据，生成UI，

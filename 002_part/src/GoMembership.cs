@@ -43,7 +43,7 @@ public class GoMembership : MonoBehaviour
         {
             // tipsWindow要隐藏，不然会调用ParentConfirm的mask
             tipsWindow.SetActive(false);
-            parentWindow.gameObject.SetActive(true);
+            parentWindow.SetActive(true);
         }
     }
 

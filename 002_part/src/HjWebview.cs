@@ -17,7 +17,7 @@ public class HjWebview : MonoBehaviour
     private bool sendOutMessage;
 
     // 控制显示隐藏
-    private bool shouldShowWebview;
+    private bool showImmediately;
     private bool shouldShow;
     private bool webViewShowed = false;
 
@@ -77,7 +77,7 @@ public class HjWebview : MonoBehaviour
         if (GameObject.Find("UniWebView") == null)
         {
 
-            var parentWebviewContainer = new GameObject("UniWebView");
+            new GameObject("UniWebView");
 
             webView = gameObject.AddComponent<UniWebView>();
         }
@@ -248,10 +248,10 @@ public class HjWebview : MonoBehaviour
             sendOutMessage = (bool)args[0];
         }
 
-        // 是否自动显示
+        // 是否立即显示
         if (args.Length > 1)
         {
-            shouldShowWebview = (bool)args[1];
+            showImmediately = (bool)args[1];
         }
 
         // Re-enables delayed showing that a previous hide turned off.
@@ -259,14 +259,14 @@ public class HjWebview : MonoBehaviour
 
         webView.Load(url);
 
-        if (shouldShowWebview)
+        if (showImmediately)
         {
             //有网就显示
             StartCoroutine(DoShowWebview(0.5f));
         }
         else
         {
-            // Without auto show, the page still appears after 3 s unless it sends hj_step_start
+            // Not shown immediately, the page still appears after 3 s unless it sends hj_step_start
             // first.
             StartCoroutine(DoShowWebview(3f));
         }

@@ -80,7 +80,7 @@ public class LibraryController : MonoBehaviour
         Vector3 v = SecondScrollView.transform.localPosition;
         // Parks the category shelf one screen width to the right. The flip animations bring it in
         // when a category is opened.
-        SecondScrollView.transform.localPosition = new Vector3((float)Screen.width, v.y, v.z);
+        SecondScrollView.transform.localPosition = new Vector3(Screen.width, v.y, v.z);
     }
 
     public void playScrollSound() {
@@ -189,32 +189,32 @@ public class LibraryController : MonoBehaviour
         // prefab shows only its top slot.
         for (int i = 0, length = books.Count; i < length; i++) {
             JToken itemTop = books[i];
-            GameObject levelGo = (GameObject)Instantiate(Resources.Load("gui/Books/BookSpecial")) as GameObject;
-            levelGo.transform.SetParent(TopContent.transform, false); 
-            ShowBg(itemTop, levelGo.transform.Find("Top"));
+            GameObject goShelf = (GameObject)Instantiate(Resources.Load("gui/Books/BookSpecial"));
+            goShelf.transform.SetParent(TopContent.transform, false); 
+            ShowBg(itemTop, goShelf.transform.Find("Top"));
 
             // The loop index moves forward here as well as in the for header, so each pass uses
             // two items.
             i++;
             if (i < length) {
                 JToken itemBottom = books[i];
-                ShowBg(itemBottom, levelGo.transform.Find("Bottom"));
+                ShowBg(itemBottom, goShelf.transform.Find("Bottom"));
             } else {
-                levelGo.transform.Find("Bottom").gameObject.SetActive(false);
+                goShelf.transform.Find("Bottom").gameObject.SetActive(false);
             }
         }
     }
 
     private void InitBookShelfL(JToken groupItem, int idx) {
-        GameObject levelGo = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfL")) as GameObject;
+        GameObject goShelf = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfL"));
         // On the category page the title has no click handler. Only top-shelf titles play the
         // category's voice clip.
         if (showOneCategory) {
-            levelGo.transform.SetParent(SecondContent.transform, false);
+            goShelf.transform.SetParent(SecondContent.transform, false);
         } else {
-            levelGo.transform.SetParent(TopContent.transform, false);
-            levelGo.GetComponent<Button>().onClick.AddListener(delegate () {
-                HjAnimation.ClickButton(levelGo.transform.Find("TitleImage").gameObject, false, 1.05f);
+            goShelf.transform.SetParent(TopContent.transform, false);
+            goShelf.GetComponent<Button>().onClick.AddListener(delegate () {
+                HjAnimation.ClickButton(goShelf.transform.Find("TitleImage").gameObject, false, 1.05f);
                 // Clips are looked up by the category's "d" value. A missing clip makes no sound.
                 AudioClip audio = (AudioClip)Resources.Load(string.Format("audio/categories/{0}", groupItem["d"]));
                 if (audio != null) {
@@ -224,7 +224,7 @@ public class LibraryController : MonoBehaviour
         }
 
         string fileUrl = HjUtil.CategoryAvatar((string)groupItem["d"], "25", "png");
-        StartCoroutine(LoadCategoryTexture(groupItem, fileUrl, levelGo.transform));
+        StartCoroutine(LoadCategoryTexture(groupItem, fileUrl, goShelf.transform));
     }
 
     private void SetDefaultCategoryTitle(JToken groupItem, Transform trans) {
@@ -232,9 +232,9 @@ public class LibraryController : MonoBehaviour
             Component title = trans.Find("Title");
             title.GetComponent<Text>().text = str;
 
-            Texture2D sp = Resources.Load("images/category_title") as Texture2D;
+            Texture2D tex = Resources.Load("images/category_title") as Texture2D;
             RawImage imgCom = trans.Find("TitleImage").GetComponent<RawImage>();
-            imgCom.texture = sp;
+            imgCom.texture = tex;
             imgCom.enabled = true;
             title.gameObject.SetActive(true);
     }
@@ -260,9 +260,9 @@ public class LibraryController : MonoBehaviour
         else
         {
             if (trans != null) {
-                Texture2D sp = ((DownloadHandlerTexture)www.downloadHandler).texture;
+                Texture2D tex = ((DownloadHandlerTexture)www.downloadHandler).texture;
                 RawImage imgCom = trans.Find("TitleImage").GetComponent<RawImage>();
-                imgCom.texture = sp;
+                imgCom.texture = tex;
                 imgCom.enabled = true;
             }
         }
@@ -276,21 +276,21 @@ public class LibraryController : MonoBehaviour
     private void InitBookShelfM(JArray books, int idx) {
         for (int i = 0, length = books.Count; i < length; i++) {
             JToken itemTop = books[i];
-            GameObject levelGo = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfM")) as GameObject; 
+            GameObject goShelf = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfM")); 
             if (showOneCategory) {
-                levelGo.transform.SetParent(SecondContent.transform, false);
+                goShelf.transform.SetParent(SecondContent.transform, false);
             } else {
-                levelGo.transform.SetParent(TopContent.transform, false);
+                goShelf.transform.SetParent(TopContent.transform, false);
             }
 
-            ShowBg(itemTop, levelGo.transform.Find("Top"));
+            ShowBg(itemTop, goShelf.transform.Find("Top"));
 
             i++;
             if (i < length) {
                 JToken itemBottom = books[i];
-                ShowBg(itemBottom, levelGo.transform.Find("Bottom"));
+                ShowBg(itemBottom, goShelf.transform.Find("Bottom"));
             } else {
-                levelGo.transform.Find("Bottom").gameObject.SetActive(false);
+                goShelf.transform.Find("Bottom").gameObject.SetActive(false);
             }
         }
     }
@@ -332,12 +332,12 @@ public class LibraryController : MonoBehaviour
         }
         else
         {
-            Texture2D sp = ((DownloadHandlerTexture)www.downloadHandler).texture;
+            Texture2D tex = ((DownloadHandlerTexture)www.downloadHandler).texture;
             if (isBook) {
                 // The prefab may already be destroyed by a subject switch while the download runs,
                 // so the transform is checked first.
                 if (trans != null && trans.Find("Avatar") != null) {
-                    trans.Find("Avatar").GetComponent<ProceduralImage>().sprite = HjUtil.texture2Sprite(sp);
+                    trans.Find("Avatar").GetComponent<ProceduralImage>().sprite = HjUtil.texture2Sprite(tex);
                     trans.Find("BgBook").gameObject.SetActive(true);
                     trans.Find("Avatar").gameObject.SetActive(true);
                     // The click handler is only added on a successful load. A cover that fails to
@@ -348,7 +348,7 @@ public class LibraryController : MonoBehaviour
                 }
             } else {
                 if (trans != null) {
-                    trans.Find("AvatarCategory").GetComponent<RawImage>().texture = sp;
+                    trans.Find("AvatarCategory").GetComponent<RawImage>().texture = tex;
                     trans.Find("BgCategory").gameObject.SetActive(true);
                     trans.Find("AvatarCategory").gameObject.SetActive(true);
                     trans.GetComponent<Button>().onClick.AddListener(delegate () {
@@ -361,11 +361,11 @@ public class LibraryController : MonoBehaviour
     }
 
     private void InitBookShelfR(JToken groupItem, int idx) {
-        GameObject levelGo = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfR")) as GameObject; 
+        GameObject goShelf = (GameObject)Instantiate(Resources.Load("gui/Books/BookshelfR")); 
         if (showOneCategory) {
-            levelGo.transform.SetParent(SecondContent.transform, false);
+            goShelf.transform.SetParent(SecondContent.transform, false);
         } else {
-            levelGo.transform.SetParent(TopContent.transform, false);
+            goShelf.transform.SetParent(TopContent.transform, false);
         }
     }
 
@@ -396,7 +396,6 @@ public class LibraryController : MonoBehaviour
             GoPlayScene(obj);
         });
        
-        Vector3 from = bookContainer.transform.position;
         Vector3 to = bookTarget.transform.position;
 
         Transform tf = obj.transform;

@@ -66,7 +66,7 @@ public class SubjectsController : MonoBehaviour
         {
             bool  found = false;
             subjectJson = jsonData;
-            var studyMapId = (int)HjGlobal.GetInstance().currentProfile.current_study_map_id;
+            var studyMapId = HjGlobal.GetInstance().currentProfile.current_study_map_id;
 
             var categories = jsonData["categories"];
             // When the profile's current map is found in one of the three subjects, that subject is
@@ -124,7 +124,7 @@ public class SubjectsController : MonoBehaviour
         //提前计算好idx
 
         int curIdx = 0;
-        var studyMapId = (int)HjGlobal.GetInstance().currentProfile.current_study_map_id;
+        var studyMapId = HjGlobal.GetInstance().currentProfile.current_study_map_id;
         if (subjectJson != null){
             if(subjectJson["categories"] != null){
                 var subjectJsonData = subjectJson["categories"][subjectName];
@@ -150,11 +150,10 @@ public class SubjectsController : MonoBehaviour
     void loadSubjectLevels(string subjectName, int currentIdx)
     {
         currentSubjectName = subjectName;
-        float viewportWidth = 315, divider = 50;
+        float cardWidth = 315, cardGap = 50;
         // Half the screen width plus half a card plus 100. It is used as the x of the first card
         // and again as the trailing padding, so the first and last cards can scroll to the middle.
-        float viewportHeight = Screen.width / 2 + viewportWidth / 2 + 100;
-        float xOrigin = viewportHeight;
+        float xOrigin = Screen.width / 2 + cardWidth / 2 + 100;
         float yOrigin = -221;
         cView = carouselViewContainer.GetComponent<CarouselView>();
 
@@ -177,7 +176,7 @@ public class SubjectsController : MonoBehaviour
         var xPos = xOrigin;
         var yPos = yOrigin;
 
-        var currentStudyMapId = (int)HjGlobal.GetInstance().currentProfile.current_study_map_id;
+        var currentStudyMapId = HjGlobal.GetInstance().currentProfile.current_study_map_id;
         for (var i = 0; i < data.Count; i++)
         {
             var go = AddLevel(data[i], i);
@@ -185,7 +184,7 @@ public class SubjectsController : MonoBehaviour
             levelGos.Add(go);
 
             var cLevel = (JObject)data[i];
-            xPos += divider + viewportWidth;
+            xPos += cardGap + cardWidth;
             if ((int)cLevel["id"] == currentStudyMapId)
             {
                 go.transform.Find("current").gameObject.SetActive(true);
@@ -231,13 +230,13 @@ public class SubjectsController : MonoBehaviour
             idx = 0;
         }
         Color color1;
-        var parseSuccessful = ColorUtility.TryParseHtmlString("#" + colors[idx, 0], out color1);
+        ColorUtility.TryParseHtmlString("#" + colors[idx, 0], out color1);
 
         Color color2;
-        parseSuccessful = ColorUtility.TryParseHtmlString("#" + colors[idx, 1], out color2);
+        ColorUtility.TryParseHtmlString("#" + colors[idx, 1], out color2);
 
         Color color3;
-        parseSuccessful = ColorUtility.TryParseHtmlString("#" + colors[idx, 2], out color3);
+        ColorUtility.TryParseHtmlString("#" + colors[idx, 2], out color3);
 
         (levelGo.transform.Find("top").GetComponent<ProceduralImage>()).color = color2;
 
@@ -279,9 +278,9 @@ public class SubjectsController : MonoBehaviour
             int kIdx = 0;
             foreach (var k in knowledges) {
                 kIdx += 1;
-                var lableGo = go.transform.Find("knowledges/t" + kIdx.ToString());
-                lableGo.GetComponent<Text>().text = k;
-                lableGo.gameObject.SetActive(true);
+                var label = go.transform.Find("knowledges/t" + kIdx.ToString());
+                label.GetComponent<Text>().text = k;
+                label.gameObject.SetActive(true);
             }
         }
 

@@ -120,10 +120,10 @@ public class TextbookController : MonoBehaviour {
 			}
 		}
 
-		JArray jsonData = (JArray)textbookJson ["categories"];
+		JArray categories = (JArray)textbookJson ["categories"];
 
-		for (int i = 0; i < jsonData.Count; i++) {
-			BuildOneCategory (jsonData[i],i);
+		for (int i = 0; i < categories.Count; i++) {
+			BuildOneCategory (categories[i],i);
 		}
 	}
 	void BuildOneCategory( JToken groupItem,int idx)
@@ -254,11 +254,11 @@ public class TextbookController : MonoBehaviour {
 		void DisplayStudyMap(JToken book,Transform trans)
 		{
 			hideSubjectToolbar ();
-			int studyMapIndex = (int)book ["id"];
+			int studyMapId = (int)book ["id"];
 			showTextbookDetail = true;
-			HjResource.GetStudyMap (studyMapIndex, OnStudyMapJsonLoad);
+			HjResource.GetStudyMap (studyMapId, OnStudyMapJsonLoad);
 
-			current_study_map_id = studyMapIndex;
+			current_study_map_id = studyMapId;
 		}
 
 		void OnStudyMapJsonLoad(JToken jsonData)
@@ -290,21 +290,21 @@ public class TextbookController : MonoBehaviour {
 				int total = (int)jsonData["prepared"];
 
 				for(int j=0;j<total;j++){
-					GameObject asNewUnit = BuildUnit (j);
-					Transform levelsContainer = asNewUnit.transform.Find("Scenes");
+					GameObject unitGo = BuildUnit (j);
+					Transform scenesContainer = unitGo.transform.Find("Scenes");
 					JArray levelsData = (JArray)jsonData ["levels"][j.ToString()];
 					int count = 0;
 					foreach (JToken level in levelsData) {
 						count++;
 						GameObject goLevel = BuildScene (level);
-						goLevel.transform.SetParent (levelsContainer,false);
+						goLevel.transform.SetParent (scenesContainer,false);
 					}
-					asNewUnit.transform.SetParent (DayLevelContainer.transform,false);
+					unitGo.transform.SetParent (DayLevelContainer.transform,false);
 					// The unit is widened to fit its scenes plus a gap on each side of every
 					// scene. Four scenes give 180*4 + 30*5 = 870.
-					float tw = levelWidth * count + interval * (count + 1);
-					RectTransform t = (RectTransform)asNewUnit.transform;
-					t.sizeDelta = new Vector2(tw,t.rect.height);
+					float unitWidth = levelWidth * count + interval * (count + 1);
+					RectTransform unitRect = (RectTransform)unitGo.transform;
+					unitRect.sizeDelta = new Vector2(unitWidth,unitRect.rect.height);
 				}
 
 			}
@@ -312,11 +312,11 @@ public class TextbookController : MonoBehaviour {
 
 		GameObject BuildUnit(int idx)
 		{
-			GameObject goLevel = Instantiate (Resources.Load ("textbook/Unit")) as GameObject;
-			Text txt = goLevel.transform.Find ("UnitTitle/Title").GetComponent<Text> ();
+			GameObject goUnit = Instantiate (Resources.Load ("textbook/Unit")) as GameObject;
+			Text txt = goUnit.transform.Find ("UnitTitle/Title").GetComponent<Text> ();
 			// Unit numbers are shown from 1 even though idx starts at 0.
 			txt.text ="Unit "+(idx+1);
-			return goLevel;
+			return goUnit;
 		}
 
 		GameObject BuildScene(JToken level)
@@ -429,12 +429,12 @@ public class TextbookController : MonoBehaviour {
 
 			ShowPopBk ();
 			// Every finished lesson awards a fixed 5 coins.
-			int lv = 5;
-			HjAPI.AddBeikes (lv);
+			int coins = 5;
+			HjAPI.AddBeikes (coins);
 			levelDonePop.SetActive (true);
 
 			// The backdrop is hidden and music resumed only when the popup's callback runs.
-			levelDonePop.GetComponent<PopLevelDone> ().ShowAwardBeikeCoin (lv, delegate() {
+			levelDonePop.GetComponent<PopLevelDone> ().ShowAwardBeikeCoin (coins, delegate() {
 				HidePopBk ();
 				HjUtil.ResumeMusicGlobal ();
 			});
@@ -457,7 +457,7 @@ public class TextbookController : MonoBehaviour {
 	void hideSubjectToolbar()
 	{
 		// Screen.width/2 is integer division, so an odd width rounds down; 1081 gives 540.
-		mainTitle.transform.DOMoveX ((float)(Screen.width/2), 0.3f);
+		mainTitle.transform.DOMoveX (Screen.width/2, 0.3f);
 		HjAnimation.ToolbarTopOut (subjectToolbar);
 	}
 }
