@@ -1,5 +1,5 @@
 // Stand-in for TextMesh Pro (TMPro): only the input validator base class that the app's own
-// validators (001_Com/src/TMPro) derive from. Validate returns the char to insert (0 = refuse) and
+// validators (src/TMPro) derive from. Validate returns the char to insert (0 = refuse) and
 // may rewrite the text and the caret position.
 using System;
 
